@@ -7,7 +7,6 @@ namespace PstExport {
   using Microsoft.Office.Interop.Word;
   using Word = Microsoft.Office.Interop.Word;
   internal partial class PstFolderExporter {
-    public static string OutputFolder;
     private static string RemoveInvalidFileNameChars(string value) {
       // Null passes through unchanged.
       if(value == null)return null;

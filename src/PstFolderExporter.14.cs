@@ -10,7 +10,6 @@ namespace PstExport
 {
     internal partial class PstFolderExporter
     {
-        public static string OutputFolder;
         public static void ExportFoldersAsEml(FolderInfoCollection folders, string selectedPath, string destinationRoot, PersonalStorage storage, string outputFolder)
         {
             foreach (FolderInfo folder in folders)

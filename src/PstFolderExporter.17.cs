@@ -119,7 +119,7 @@ namespace PstExport
                                             int z = 1;
                                             while (true)
                                             {
-                                                if (!File.Exists(tempFolder + fileName + "_(" + z + ")tmp1"))
+                                                if (!File.Exists(tempFolder + fileName + "_(" + z + ").tmp1"))
                                                 {
                                                     break;
                                                 }
@@ -147,7 +147,7 @@ namespace PstExport
                                                         if (!ExportState.EmbedAttachments)
                                                         {
                                                             DirectoryInfo dai = Directory.CreateDirectory(outputPath + relativePath + @"\" + "Attachment");
-                                                            at.Save(outputPath + relativePath + @"Attachment\" + Path.GetFileName(at.LongFileName.Replace(".tmp1", "")));
+                                                            at.Save(outputPath + relativePath + @"\Attachment\" + Path.GetFileName(at.LongFileName.Replace(".tmp1", "")));
                                                         }
                                                         else if (ExportState.EmbedAttachments)
                                                         {
@@ -206,13 +206,13 @@ namespace PstExport
                                                     int y = 1;
                                                     while (true)
                                                     {
-                                                        if (!File.Exists(outputPath + relativePath + @"\" + fileName + "_(" + y + ")pdf"))
+                                                        if (!File.Exists(outputPath + relativePath + @"\" + fileName + "_(" + y + ").pdf"))
                                                         {
                                                             break;
                                                         }
                                                         y++;
                                                     }
-                                                    File.WriteAllBytes(outputPath + relativePath + @"\" + fileName + "_(" + y + ")pdf", pdfBytes);
+                                                    File.WriteAllBytes(outputPath + relativePath + @"\" + fileName + "_(" + y + ").pdf", pdfBytes);
                                                     fileName = fileName + "_(" + y + ")";
                                                 }
                                                 if (ExportState.EmbedAttachments) EmbedAttachmentsInPdf(outputPath + relativePath + @"\" + fileName, tempFolder + @"One Attachment\");
@@ -226,13 +226,13 @@ namespace PstExport
                                                     int y = 1;
                                                     while (true)
                                                     {
-                                                        if (!File.Exists(tempFolder + fileName + "_(" + y + ")pdf"))
+                                                        if (!File.Exists(tempFolder + fileName + "_(" + y + ").pdf"))
                                                         {
                                                             break;
                                                         }
                                                         y++;
                                                     }
-                                                    File.WriteAllBytes(tempFolder + fileName + "_(" + y + ")pdf", pdfBytes);
+                                                    File.WriteAllBytes(tempFolder + fileName + "_(" + y + ").pdf", pdfBytes);
                                                 }
                                             }
                                         }

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace PstExport
 {
-    internal class PstFolderExporter
+    internal partial class PstFolderExporter
     {
 
         public static void ExportFolders4(FolderInfoCollection folders, String folderPath, String outputPath, PersonalStorage storage) {

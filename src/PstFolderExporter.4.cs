@@ -201,7 +201,7 @@ namespace PstExport
                 Aspose.Email.Storage.Pst.PersonalStorage pst = null;
                 string myselet_pst = null;
 
-                // Entries containing a backslash are store file paths that open a store and set
+                // Entries that name an existing file are store files that open a store and set
                 // the output folder. Other entries are folder names exported from the store opened
                 // last, so a path must come before its folder names or pst is still null.
                 foreach (string folderName in ExportState.DateFilters)
@@ -218,7 +218,7 @@ namespace PstExport
                         Application.DoEvents();
 
 
-                    if (!folderName.Contains("\\"))
+                    if (!File.Exists(folderName))
                     {
 
                         var subfolder = pst.RootFolder.GetSubFolders();
@@ -304,7 +304,8 @@ namespace PstExport
             {
 
                 // Opens the source-name folder that holds every year folder, not a single year.
-                Process.Start("explorer.exe", RESTOREPATH);
+                // Quoted and without the trailing separator, the folder reaches Explorer as one argument.
+                Process.Start("explorer.exe", "\"" + RESTOREPATH.TrimEnd('\\') + "\"");
             }
         }
 

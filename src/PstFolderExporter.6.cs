@@ -27,7 +27,7 @@ namespace PstExport
             PersonalStorage objLoadPS = null, objCreatePS = null;
             if (!ExportState.UseDateFilter)
             {
-                // Entries with a backslash are source files and the rest are folder names. A file
+                // Entries that name an existing file are source files and the rest are folder names. A file
                 // entry must come before its folder entries, because each folder entry uses the
                 // stores opened by the latest file entry.
                 foreach (String path in ExportState.DateFilters)
@@ -40,7 +40,7 @@ namespace PstExport
                         Application.DoEvents();
 
                     /* File Path */
-                    if (path.Contains(@"\"))
+                    if (File.Exists(path))
                     {
                         string strPath = path.Substring(path.LastIndexOf(@"\") + 1);
                         ExportState.CurrentFileName = strPath;
@@ -114,7 +114,8 @@ namespace PstExport
             ExportState.IsCompleted = true;
             if (Directory.Exists(objFolderPath))
             {
-                Process.Start("explorer.exe", objFolderPath);
+                // Quoted and without the trailing separator, the folder reaches Explorer as one argument.
+                Process.Start("explorer.exe", "\"" + objFolderPath.TrimEnd('\\') + "\"");
             }
 
         }
@@ -158,7 +159,7 @@ namespace PstExport
                     while (ExportState.IsPaused)
                         Application.DoEvents();
                     /* If Folder Path Is Selected */
-                    if (!path.Contains(@"\"))
+                    if (!File.Exists(path))
                     {
                         // objCreatePS here is the store opened by the latest file entry.
                         Aspose.Email.Storage.Pst.FolderInfoCollection objCreateSubFo = objCreatePS.RootFolder.GetSubFolders();
@@ -223,7 +224,8 @@ namespace PstExport
             // selected-item branch.
             if (Directory.Exists(dest))
             {
-                Process.Start("explorer.exe", dest);
+                // Quoted and without the trailing separator, the folder reaches Explorer as one argument.
+                Process.Start("explorer.exe", "\"" + dest.TrimEnd('\\') + "\"");
             }
         }
 

@@ -6,9 +6,7 @@ using System.IO;
 using Aspose.Email.Storage.Pst;
 using Aspose.Email.Mapi;
 using System.Timers;
-using Aspose.Email.Tools.Verification;
 using Aspose.Email;
-using Aspose.Email.Tools;
 
 namespace PstExport
 {
@@ -16,7 +14,7 @@ namespace PstExport
     /// Walks a mailbox folder tree and writes the contacts of the one folder matching the selected
     /// path to a text file under the output root.
     /// </summary>
-    class PstFolderExporter
+    partial class PstFolderExporter
     {
         private const int UserLimit = 20;
 

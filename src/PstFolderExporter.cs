@@ -10,8 +10,6 @@ using ICSharpCode.SharpZipLib.GZip;
 
 using Aspose.Email;
 using Aspose.Email.Clients;
-using Aspose.Email.Clients.Imap;
-using Aspose.Email.Mime;
 using Aspose.Email.Storage.Pst;
 using Aspose.Email.Storage.Mbox;
 using Aspose.Email.Clients.Exchange;
