@@ -38,7 +38,7 @@ namespace PstExport
             }
         }
 
-        private static void Run(string[] args)
+        internal static void Run(string[] args)
         {
             if (args.Length < 2)
                 throw new ArgumentException("usage: PstExport.exe METHOD OUTPUT [NAME=VALUE ...] [ENTRY ...]");

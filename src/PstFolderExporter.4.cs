@@ -121,7 +121,8 @@ namespace PstExport
                 Document document = new Document();
 
                 // FileMode.Create overwrites an existing merged file.
-                PdfCopy writer = new PdfCopy(document, new FileStream(folderPath + "\\" + documentName + ".pdf", FileMode.Create));
+                FileStream output = new FileStream(folderPath + "\\" + documentName + ".pdf", FileMode.Create);
+                PdfCopy writer = new PdfCopy(document, output);
                 if (writer != null)
                 {
                     try
@@ -144,6 +145,9 @@ namespace PstExport
                         }
                         writer.Close();
                         document.Close();
+                        // The PDF library leaves the file open, and RebuildPdfWithAttachments
+                        // rewrites it next.
+                        output.Close();
 
 
 
