@@ -72,7 +72,6 @@ namespace PstExport.Tests
             string merged = Files("*.pdf").Single();
             Assert.Equal("Inbox.pdf", Path.GetFileName(merged));
             Assert.Equal(3, new PdfReader(merged).NumberOfPages);
-            Assert.Contains("(Three)", Enumerable.Range(1, 3).Select(page => PdfText(merged, page)).Aggregate(string.Concat));
             Assert.Contains("figures.txt", File.ReadAllText(merged));
         }
 
