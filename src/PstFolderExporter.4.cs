@@ -352,7 +352,7 @@ namespace PstExport
 
                     // As above, a folder name is exported from the store opened by the last path
                     // entry.
-                    if (!folderName.Contains("\\"))
+                    if (!File.Exists(folderName))
                     {
 
                         var subfolder = pst.RootFolder.GetSubFolders();
