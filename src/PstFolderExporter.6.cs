@@ -27,9 +27,9 @@ namespace PstExport
             PersonalStorage objLoadPS = null, objCreatePS = null;
             if (!ExportState.UseDateFilter)
             {
-                // Entries that name an existing file are source files and the rest are folder names. A file
-                // entry must come before its folder entries, because each folder entry uses the
-                // stores opened by the latest file entry.
+                // Entries that name an existing file are source files and the rest are folder
+                // names. A file entry must come before its folder entries, because each folder
+                // entry uses the stores opened by the latest file entry.
                 foreach (String path in ExportState.DateFilters)
                 {
                     /* If Cancel Is Pressed -> Hance The Process */
