@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Aspose.Email.Mapi;
+using Aspose.Email.Storage.Pst;
 using iTextSharp.text.pdf;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -72,6 +74,16 @@ namespace PstExport.Tests
         }
 
         protected string[] Files(string pattern) => Directory.GetFiles(Folder, pattern, SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal).ToArray();
+
+        /// <summary>The one contact in the Inbox of the -Converted.pst that ConvertPstFiles wrote.</summary>
+        protected MapiContact ConvertedContact()
+        {
+            using (PersonalStorage converted = PersonalStorage.FromFile(Files("Mail Backup-Converted.pst").Single()))
+            {
+                FolderInfo inbox = converted.RootFolder.GetSubFolders().Single().GetSubFolder("Inbox");
+                return (MapiContact)converted.ExtractMessage(inbox.GetContents(0, 100).Single()).ToMapiMessageItem();
+            }
+        }
 
         protected static string PdfText(string path, int page = 1) => Encoding.ASCII.GetString(new PdfReader(path).GetPageContent(page));
     }

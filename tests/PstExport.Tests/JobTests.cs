@@ -36,14 +36,10 @@ namespace PstExport.Tests
             ExportState.DateFilters.Add("-SVR-\\Top of Personal Folders/Inbox");
             Run(PstFolderExporter.ConvertPstFiles);
 
-            using (PersonalStorage converted = PersonalStorage.FromFile(Files("Mail Backup-Converted.pst").Single()))
-            {
-                FolderInfo inbox = converted.RootFolder.GetSubFolders().Single().GetSubFolder("Inbox");
-                var contact = (MapiContact)converted.ExtractMessage(inbox.GetContents(0, 100).Single()).ToMapiMessageItem();
-                Assert.Equal("Bob Smith", contact.NameInfo.DisplayName);
-                Assert.Equal("+1 555 0100", contact.Telephones.MobileTelephoneNumber);
-                Assert.Equal("bob@example.com", contact.ElectronicAddresses.Email1.EmailAddress);
-            }
+            MapiContact contact = ConvertedContact();
+            Assert.Equal("Bob Smith", contact.NameInfo.DisplayName);
+            Assert.Equal("+1 555 0100", contact.Telephones.MobileTelephoneNumber);
+            Assert.Equal("bob@example.com", contact.ElectronicAddresses.Email1.EmailAddress);
         }
 
         [Fact]

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Aspose.Email.Mapi;
-using Aspose.Email.Storage.Pst;
 using Xunit;
 
 namespace PstExport.Tests
@@ -25,12 +23,7 @@ namespace PstExport.Tests
 
             ExportState.SelectedItemPath = store + "!-SVR-\\Top of Personal Folders/Inbox";
             Run(PstFolderExporter.ConvertPstFiles);
-            using (PersonalStorage converted = PersonalStorage.FromFile(Files("Mail Backup-Converted.pst").Single()))
-            {
-                FolderInfo inbox = converted.RootFolder.GetSubFolders().Single().GetSubFolder("Inbox");
-                var contact = (MapiContact)converted.ExtractMessage(inbox.GetContents(0, 100).Single()).ToMapiMessageItem();
-                Assert.Equal("Eve Stone", contact.NameInfo.DisplayName);
-            }
+            Assert.Equal("Eve Stone", ConvertedContact().NameInfo.DisplayName);
         }
 
         [Fact]
