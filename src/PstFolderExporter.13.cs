@@ -129,26 +129,26 @@ namespace PstExport
                                             string DeliveryTime = mapi.DeliveryTime.ToString();
                                             // The date part is the text before the first space of
                                             // the culture-formatted DeliveryTime. It is split on
-                                            // '-' or '/', and the name formats below reorder those
-                                            // three pieces by position.
+                                            // '-', or on '/' or '.', and the name formats below
+                                            // reorder those three pieces by position.
                                             string dm = DeliveryTime.Substring(0, mapi.DeliveryTime.ToString().IndexOf(" "));
                                             string[] dates;
                                             if (dm.Contains("-"))
                                                 dates = dm.Split(new char[] { '-' });
                                             else
-                                                dates = dm.Split(new char[] { '/' });
+                                                dates = dm.Split(new char[] { '/', '.' });
                                             var subject = mapi.Subject.clean();
                                             var sender = mapi.SenderName;
                                             if (ExportState.NameFormat != "")
                                                 if (ExportState.NameFormat == "[Year-Month-Day] Subject")
                                                 {
                                                     dm = dates[0] + "-" + dates[1] + "-" + dates[2];
-                                                    subject += dm;
+                                                    subject = dm + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Day-Month-Year] Subject")
                                                 {
                                                     dm = dates[2] + "-" + dates[1] + "-" + dates[0];
-                                                    subject = sender + subject + dm;
+                                                    subject = dm + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Year-Month-Day] Sender Subject")
                                                 {
@@ -167,7 +167,7 @@ namespace PstExport
                                                 }
                                                 else if (ExportState.NameFormat == "[Month-Day-Year] Subject")
                                                 {
-                                                    dm = dates[2] + "-" + dates[1] + "-" + dates[0];
+                                                    dm = dates[1] + "-" + dates[0] + "-" + dates[2];
                                                     subject = dm + subject;
                                                 }
                                             // Invalid characters are stripped after the name is
