@@ -109,7 +109,7 @@ namespace PstExport {
                                             // the outer catch swallows the error, and the message
                                             // is not counted.
                                             string day = deliveryText.Substring(0, date.ToString().IndexOf(" "));
-                                            string[] timestring = day.Contains("-") ? day.Split('-') : day.Split('/');
+                                            string[] timestring = day.Contains("-") ? day.Split('-') : day.Split('/', '.');
                                             string fileName = message.Subject.clean();
                                             string sender = (message.SenderName ?? "").clean();
                                             // With "0" or any value not listed, the file name is

@@ -123,7 +123,7 @@ namespace PstExport
                                         string s = message.DeliveryTime.ToString();
                                         DateTime dateTime = message.DeliveryTime;
                                         // Keeps the text before the first space and splits it on
-                                        // '-' or '/', e.g. "21/03/2024 14:05:00" gives "21", "03"
+                                        // '-', '/' or '.', e.g. "21/03/2024 14:05:00" gives "21", "03"
                                         // and "2024"; the formats below reorder these three parts.
                                         string date = s.Substring(0, dateTime.ToString().IndexOf(" "));
                                         if (date.Contains("-"))
@@ -132,7 +132,7 @@ namespace PstExport
                                         }
                                         else
                                         {
-                                            strArray = date.Split(new char[] { '/' });
+                                            strArray = date.Split(new char[] { '/', '.' });
                                         }
                                         string[] strArray2 = strArray;
                                         string newSubject = message.Subject.clean();

@@ -251,7 +251,7 @@ namespace PstExport
                                     if (datePart.Contains("-"))
                                         dateParts = datePart.Split('-');
                                     else
-                                        dateParts = datePart.Split('/');
+                                        dateParts = datePart.Split('/', '.');
 
 
                                     string fileName = BelviVel.StringExtention.clean(message.Subject);

@@ -118,7 +118,7 @@ internal partial class PstFolderExporter
                                 // The parts are taken as three date fields. The name formats below
                                 // reorder indexes 0 to 2, and fewer than three parts throws inside
                                 // the outer catch.
-                                string[] array2 = str.Contains(StringTable.Get(2102)) ? str.Split('-') : str.Split('/');
+                                string[] array2 = str.Contains(StringTable.Get(2102)) ? str.Split('-') : str.Split('/', '.');
                                 array = array2;
                                 string str2 = Imperial_Export.StringExtention.clean(mm.Subject);
                                 string senderName = mm.SenderName != null ? Imperial_Export.StringExtention.clean(mm.SenderName) : mm.SenderName;

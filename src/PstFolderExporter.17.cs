@@ -109,7 +109,7 @@ namespace PstExport
                                         }
                                         else
                                         {
-                                            dateParts = datePart.Split('/');
+                                            dateParts = datePart.Split('/', '.');
                                         }
 
                                         string fileName = message.Subject.clean();
