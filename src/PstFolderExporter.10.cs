@@ -108,7 +108,7 @@ namespace PstExport {
                     // and the outer catch then skips the message without counting it.
                     string datePart=deliveryText.Substring(0, deliveryTime.ToString().IndexOf(" "));
                     if(datePart.Contains("-"))
-                    dateParts=datePart.Split('-'); else dateParts=datePart.Split('/');
+                    dateParts=datePart.Split('-'); else dateParts=datePart.Split('/', '.');
                     string senderName = RemoveInvalidFileNameChars(message.SenderName);
                     // "MMM" and any unlisted format leave the name as the cleaned subject alone.
                     if (ExportState.NameFormat !="MMM")
@@ -156,7 +156,7 @@ namespace PstExport {
 
                     
                     Microsoft.Office.Interop.Word.Application convertAplication = new Microsoft.Office.Interop.Word.Application();
-                    Microsoft.Office.Interop.Word.Document convertDocument = new Microsoft.Office.Interop.Word.Document();
+                    Microsoft.Office.Interop.Word.Document convertDocument = null;
 
 
                     try
@@ -165,6 +165,8 @@ namespace PstExport {
                     object missingValue = Type.Missing;
 
                     convertDocument = docs.Add(ref missingValue, ref missingValue, ref missingValue, ref missingValue);
+                    // The blank document is closed before the HTML opens in its place.
+                    convertDocument.Close(false, Type.Missing, Type.Missing);
 
                     convertAplication.Visible = false;
 
@@ -220,7 +222,7 @@ namespace PstExport {
                     {
                     try
                     {
-                    convertDocument.Close(false, Type.Missing, Type.Missing);
+                    try { convertDocument.Close(false, Type.Missing, Type.Missing); } catch { }
 
 
                     convertAplication.Quit(Type.Missing, Type.Missing, Type.Missing);

@@ -42,7 +42,7 @@ namespace PstExport
                             relativePath = relativePath.Replace(@":", "");
                             relativePath = relativePath.Replace(@"*", "");
                             relativePath = relativePath.Replace(@"?", "");
-                            relativePath = relativePath.Replace(@"munsell""", "");
+                            relativePath = relativePath.Replace(@"""", "");
                         }
                         catch
                         {
@@ -118,11 +118,11 @@ namespace PstExport
                                         // skipped by the outer catch.
                                         String datePart = deliveryTime.Substring(0, message.DeliveryTime.ToString().IndexOf(@" "));
                                         String[] dateParts;
-                                        // Splits on '-' if present, otherwise '/'. Fewer than
+                                        // Splits on '-' if present, otherwise '/' or '.'. Fewer than
                                         // three parts makes the indexing below throw, which also
                                         // skips the message.
                                         if (datePart.Contains(@"-")) dateParts = datePart.Split(new char[] { '-' });
-                                        else dateParts = datePart.Split(new char[] { '/' });
+                                        else dateParts = datePart.Split(new char[] { '/', '.' });
                                         String senderName = Imperial_Export.StringExtention.clean(message.SenderName);
 
                                         // "DDMMYYYY" and any unlisted format leave baseName as the
@@ -182,7 +182,7 @@ namespace PstExport
                                         // A separate Word instance is started for each message and
                                         // quit at the end of this region.
                                         Word.Application wordApp = new Word.Application();
-                                        Word.Document aDoc = new Word.Document();
+                                        Word.Document aDoc = null;
                                         try
                                         {
                                             Word.Documents wordDocs = wordApp.Documents;
@@ -190,6 +190,9 @@ namespace PstExport
 
                                             aDoc = wordDocs.Add(ref oMissing, ref oMissing, ref oMissing, ref oMissing);
                                             wordApp.Visible = false;
+                                            // The blank document is closed before the HTML opens in
+                                            // its place.
+                                            aDoc.Close(false, oMissing, oMissing);
 
                                             Word.Documents wordDocuments = wordApp.Documents;
                                             object pathToOpen = htmlFile.FullName;
@@ -232,7 +235,7 @@ namespace PstExport
                                             aDoc.ActiveWindow.View.Type = Word.WdViewType.wdPrintView;
                                             object missing1 = System.Type.Missing;
                                             object fileName = outputFile.FullName;
-                                            object fileFormat = Word.WdSaveFormat.wdFormatRTF;
+                                            object fileFormat = Word.WdSaveFormat.wdFormatPDF;
                                             aDoc.SaveAs(ref fileName, ref fileFormat, ref missing1,
     ref missing1, ref missing1, ref missing1, ref missing1,
     ref missing1, ref missing1, ref missing1, ref missing1,
@@ -250,7 +253,7 @@ namespace PstExport
                                             try
                                             {
                                                 object missing1 = Type.Missing;
-                                                aDoc.Close(false, missing1, missing1);
+                                                try { aDoc.Close(false, missing1, missing1); } catch { }
                                                 wordApp.Quit(ref missing1, ref missing1, ref missing1);
                                             }
                                             catch

@@ -149,7 +149,7 @@ namespace PstExport
                                         if (datePart.Contains(StringTable.GetString(2102)))
                                             splitParts = datePart.Split(new char[] { '-' });
                                         else
-                                            splitParts = datePart.Split(new char[] { '/' });
+                                            splitParts = datePart.Split(new char[] { '/', '.' });
                                         dateParts = splitParts;
                                         var sender = Imperial_Export.StringExtention.clean(message.SenderName);
                                         // The StringTable.GetString(2105) format, or any format
@@ -209,7 +209,7 @@ namespace PstExport
                                         // every message, so each conversion is isolated from the
                                         // previous one.
                                         Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
-                                        Microsoft.Office.Interop.Word.Document document = new Microsoft.Office.Interop.Word.Document();
+                                        Microsoft.Office.Interop.Word.Document document = null;
                                         try
                                         {
                                             Microsoft.Office.Interop.Word.Documents documents = wordApp.Documents;
@@ -219,6 +219,9 @@ namespace PstExport
                                             object arg1 = Type.Missing;
                                             document = documents.Add(ref arg4, ref arg3, ref arg2, ref arg1);
                                             wordApp.Visible = false;
+                                            // The blank document is closed before the HTML opens in
+                                            // its place.
+                                            document.Close(false, Type.Missing, Type.Missing);
                                             var openDocuments = wordApp.Documents;
                                             arg1 = htmlFile.FullName;
                                             arg2 = Type.Missing;
@@ -331,7 +334,7 @@ namespace PstExport
                                                 object ref_false = false;
                                                 object ref_nu10 = Type.Missing;
                                                 object ref_nu11 = Type.Missing;
-                                                document.Close(ref ref_false, ref ref_nu10, ref ref_nu11);
+                                                try { document.Close(ref ref_false, ref ref_nu10, ref ref_nu11); } catch { }
                                                 object ref_nu15 = Type.Missing;
                                                 object ref_nu16 = Type.Missing;
                                                 object ref_nu17 = Type.Missing;
