@@ -34,6 +34,8 @@ namespace PstExport
             {
                 foreach (string filePath in files)
                 {
+                    // A file without an extension is not a document to convert.
+                    if (filePath.LastIndexOf(StringTable.GetString(222)) < 0) continue;
                     string extension = filePath.Substring(filePath.LastIndexOf(StringTable.GetString(222)));
                     // Creating an existing directory does nothing, so repeating this for each file
                     // is harmless and ensures the target exists before any save.
@@ -43,9 +45,10 @@ namespace PstExport
                     // equality.
                     if (extension.Contains(StringTable.GetString(1450)))
                     {
+                        Microsoft.Office.Interop.Word.Application word = null;
                         try
                         {
-                            Microsoft.Office.Interop.Word.Application word = (Microsoft.Office.Interop.Word.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1459))));
+                            word = (Microsoft.Office.Interop.Word.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1459))));
                             object missing = Missing.Value;
                             FileInfo fileInfo = new FileInfo(filePath);
                             word.Visible = false;
@@ -71,10 +74,22 @@ namespace PstExport
                         }
                         catch
                         {
+                            // A failed open or save still quits Word, which closes the document
+                            // without saving it.
+                            try
+                            {
+                                object doNotSave = Microsoft.Office.Interop.Word.WdSaveOptions.wdDoNotSaveChanges, none = Missing.Value;
+                                ((Microsoft.Office.Interop.Word._Application)word).Quit(ref doNotSave, ref none, ref none);
+                            }
+                            catch
+                            {
+                            }
                         }
                     }
                     else if (extension.Contains(StringTable.GetString(1572)))
                     {
+                        Microsoft.Office.Interop.Excel.Application excel = null;
+                        Microsoft.Office.Interop.Excel.Workbook workbook = null;
                         try
                         {
                             string source = filePath;
@@ -82,11 +97,10 @@ namespace PstExport
                             target = (!ExportState.UseOutputFolder)
                                 ? filePath.Replace(extension, StringTable.GetString(130)).Replace(StringTable.GetString(1319), StringTable.GetString(1543))
                                 : filePath.Replace(extension, StringTable.GetString(130)).Replace(outputFolder + StringTable.GetString(1319), basePath + folderPath + StringTable.GetString(1419));
-                            Microsoft.Office.Interop.Excel.Application excel = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1581))));
+                            excel = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1581))));
                             // Alerts are turned off so that no dialog blocks an unattended
                             // conversion.
                             excel.DisplayAlerts = false;
-                            Microsoft.Office.Interop.Excel.Workbook workbook = null;
                             // The third argument opens the workbook read-only.
                             workbook = excel.Workbooks.Open(source, Type.Missing, (Object)true, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                             // Standard quality and document properties are included, and print
@@ -99,6 +113,17 @@ namespace PstExport
                         }
                         catch
                         {
+                            // A failed open or export still closes the workbook and quits Excel.
+                            try
+                            {
+                                if (workbook != null)
+                                    ((Microsoft.Office.Interop.Excel._Workbook)workbook).Close(false, Type.Missing, Type.Missing);
+                                if (excel != null)
+                                    excel.Quit();
+                            }
+                            catch
+                            {
+                            }
                         }
                     }
                     else if (extension.Contains(StringTable.GetString(1654)))
@@ -113,10 +138,12 @@ namespace PstExport
                             Microsoft.Office.Interop.PowerPoint.Application powerPoint = (Microsoft.Office.Interop.PowerPoint.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1663))));
                             powerPoint.DisplayDocumentInformationPanel = false;
                             powerPoint.DisplayAlerts = Microsoft.Office.Interop.PowerPoint.PpAlertLevel.ppAlertsNone;
-                            Microsoft.Office.Interop.PowerPoint.Presentation presentation = (Microsoft.Office.Interop.PowerPoint.Presentation)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1736))));
+                            Microsoft.Office.Interop.PowerPoint.Presentation presentation = null;
                             Microsoft.Office.Interop.PowerPoint.PpSaveAsFileType saveType = Microsoft.Office.Interop.PowerPoint.PpSaveAsFileType.ppSaveAsPDF;
                             try
                             {
+                                // Inside the try, so PowerPoint is quit below if this fails.
+                                presentation = (Microsoft.Office.Interop.PowerPoint.Presentation)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable.GetString(1736))));
                                 // The file is opened read-only with no window.
                                 presentation = powerPoint.Presentations.Open(source, MsoTriState.msoTrue, MsoTriState.msoFalse, MsoTriState.msoFalse);
                                 // The last argument embeds TrueType fonts in the PDF.
