@@ -42,8 +42,9 @@ namespace PstExport
             try
             {
                 // The reader works on a copy in OutputFolder, so the original path is free to be
-                // overwritten with the rebuilt bytes below.
-                File.Copy(pdfPath + StringTable.Get(130), OutputFolder + StringTable.Get(139));
+                // overwritten with the rebuilt bytes below. A copy left by an earlier failed call
+                // is overwritten.
+                File.Copy(pdfPath + StringTable.Get(130), OutputFolder + StringTable.Get(139), true);
 
                 PdfReader reader = new PdfReader(OutputFolder + StringTable.Get(139));
 
@@ -66,7 +67,7 @@ namespace PstExport
 
                 for (int page = 1; page <= reader.NumberOfPages; page++)
                 {
-                    Rectangle pageSize = reader.GetPageSize(page);
+                    Rectangle pageSize = reader.GetPageSizeWithRotation(page);
                     document.SetPageSize(pageSize);
                     document.NewPage();
 
@@ -77,7 +78,7 @@ namespace PstExport
 
                     // Pages rotated by 90 or 270 are drawn with a rotating transform. The
                     // transform is shifted up by the rotated height so the page lands inside the
-                    // new page box.
+                    // new page box, which has the rotated size.
                     if (rotation == 90 || rotation == 270)
                         content.AddTemplate(importedPage, 0, -1.0F, 1.0F, 0, 0, reader.GetPageSizeWithRotation(page).Height);
                     else
@@ -187,6 +188,7 @@ namespace PstExport
 
                         storageFolder = outputPath + pstName + StringTable.Get(159);
 
+                        storage?.Dispose();
                         storage = PersonalStorage.FromFile(entry);
                     }
                     else if (entry.Contains(StringTable.Get(234)))
@@ -230,7 +232,7 @@ namespace PstExport
                     }
             }
 
-            storage.Dispose();
+            storage?.Dispose();
 
             ExportState.SavedCount = ExportState.FolderItemCount;
 
@@ -328,10 +330,11 @@ namespace PstExport
                         DirectoryInfo createdFolder = Directory.CreateDirectory(outputPath + pstName);
 
                         storageFolder = outputPath + pstName + StringTable.Get(159);
+                        storage?.Dispose();
                         storage = PersonalStorage.FromFile(entry);
                     }
                 }
-                storage.Dispose();
+                storage?.Dispose();
             }
             else
             {
