@@ -82,6 +82,7 @@ namespace PstExport
                         ExportState.CurrentFileName = fileName + StringTable.Get(225);
                         var fileDirectory = Directory.CreateDirectory(exportFolder + fileName);
                         targetFolder = exportFolder + fileName + StringTable.Get(159);
+                        storage?.Dispose();
                         storage = PersonalStorage.FromFile(ExportState.DateFilters[i]);
                     }
                 }
@@ -211,6 +212,7 @@ namespace PstExport
                         ExportState.CurrentFileName = fileName + StringTable.Get(225);
                         Directory.CreateDirectory(exportFolder+fileName);
                         targetFolder = exportFolder + fileName + StringTable.Get(159);
+                        storage?.Dispose();
                         storage = PersonalStorage.FromFile(ExportState.DateFilters[i]);
                     }
                 }
@@ -335,10 +337,7 @@ namespace PstExport
                     if (level >= folderNames.Length - 1)
                         CurrentFolder = subFolder;
                     else
-                    {
-                        level++;
-                        CreateExchangeFolderPath(folderPath, subFolder, level);
-                    }
+                        CreateExchangeFolderPath(folderPath, subFolder, level + 1);
             }
         }
     }
