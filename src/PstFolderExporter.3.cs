@@ -59,10 +59,11 @@ namespace PstExport
                         // sub_folder, not strfilepath, carries the per-file destination, so each
                         // new file entry starts again from the dated root.
                         System.IO.Directory.CreateDirectory(strfilepath + folder_name); sub_folder = strfilepath + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pth);
                     }
                 }
-                pst.Dispose();
+                pst?.Dispose();
             }
             else
             {
@@ -145,7 +146,9 @@ namespace PstExport
                     {
                         string folder_name = pth.Substring(pth.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
                         PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
-                        System.IO.Directory.CreateDirectory(strfilepath + folder_name); strfilepath = strfilepath + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        // Each file entry's folder is made under the dated root, export_folder.
+                        System.IO.Directory.CreateDirectory(export_folder + folder_name); strfilepath = export_folder + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pth);
                     }
                     else if(pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439)))
@@ -173,9 +176,9 @@ namespace PstExport
                 // In single-selection mode, a subfolder name without marker 439 exports nothing.
                 if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439)))
                     if (!PstExport.ExportState.SanitizeNames) ExportCalendarFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
-                    else if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportFolders5(folderInfoCollection, sub_folder_name, strfilepath, pst);
+                    else if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportCalendarFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
             }
-            pst.Dispose();
+            pst?.Dispose();
             PstExport.ExportState.SavedCount = PstExport.ExportState.FolderItemCount;
 
             if (PstExport.ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(274), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
@@ -208,11 +211,13 @@ namespace PstExport
 
             // When the working folder exists, each file returned by GetFiles is deleted. GetFiles
             // lists only the top level, so subdirectories and their contents are left in place.
+            // Either way OutputFolder then names the working folder.
             if (System.IO.Directory.Exists(OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(407)))
             {
                 string[] filelist = System.IO.Directory.GetFiles(OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(422));
                 foreach (string files in filelist)
                     System.IO.File.Delete(files);
+                OutputFolder = OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(422);
             }
             else { System.IO.DirectoryInfo directory = System.IO.Directory.CreateDirectory(OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(407)); OutputFolder = OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(422); }
 
@@ -243,10 +248,11 @@ namespace PstExport
                         // Each file entry creates its own folder under the dated root and points
                         // sub_folder at it for the folder entries that follow.
                         System.IO.Directory.CreateDirectory(strfilepath + folder_name); sub_folder = strfilepath + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pth);
                     }
                 }
-                pst.Dispose();
+                pst?.Dispose();
             }
             else
             {
