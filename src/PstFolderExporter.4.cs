@@ -22,10 +22,9 @@ namespace PstExport
 
                 string fileName = folderPath.Substring(folderPath.LastIndexOf(@"\") + 1);
 
-                // File.Copy does not overwrite, so a temp file left from an earlier run makes this
-                // throw, and the catch then ends the method with nothing rebuilt.
+                // A temp file left from an earlier run is overwritten.
                 if (File.Exists(folderPath + "\\" + documentName + ".pdf"))
-                    File.Copy(folderPath + "\\" + documentName + ".pdf", attachmentFolder + "tempfile.pdf");
+                    File.Copy(folderPath + "\\" + documentName + ".pdf", attachmentFolder + "tempfile.pdf", true);
 
                 // Pages are read from the temp copy so the original path can be rewritten at the
                 // end, once the reader is closed.
@@ -57,7 +56,7 @@ namespace PstExport
                 int n = reader.NumberOfPages;
                 for (int p = 1; p <= n; p++)
                 {
-                    doc.SetPageSize(reader.GetPageSize(p));
+                    doc.SetPageSize(reader.GetPageSizeWithRotation(p));
                     doc.NewPage();
 
                     PdfContentByte cb = writer.DirectContent;
@@ -68,7 +67,7 @@ namespace PstExport
                     {
                         // The matrix (0, -1, 1, 0) turns the page a quarter turn, and the offset
                         // lifts it back onto the page. A 612x792 page at 90 degrees has a rotated
-                        // size of 792x612, so the offset is 612.
+                        // size of 792x612, the size of the new page, so the offset is 612.
                         cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
                     }
                     else
@@ -250,29 +249,29 @@ namespace PstExport
                     {
 
                         // "D:\Data\Sales Backup.pst" becomes "Sales Backup.pst" and then "Sales".
-                        // A name without " Backup" gives -1, and Substring throws.
+                        // A name without " Backup" loses only its extension: "Sales.pst" gives "Sales".
                         string year = folderName.Substring(folderName.LastIndexOf(@"\") + 1);
-                        year = year.Substring(0, year.LastIndexOf(" Backup"));
+                        year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
                         ExportState.CurrentOutputName = year + ".eml";
                         DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
                         myselet_pst = SOTEMBASEPATH + year + @"\";
                        
+                        pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(folderName);
 
                     }
 
                 }
-                // This assumes at least one entry opened a store.
-                pst.Dispose();
+                pst?.Dispose();
             }
             else
             {
-                // The value is split at the first colon, so the store path itself must contain no
-                // colon.
-                string pstpath = ExportState.SelectedFolderPath.Substring(0, ExportState.SelectedFolderPath.IndexOf(":"));
-                string folder = ExportState.SelectedFolderPath.Substring(ExportState.SelectedFolderPath.IndexOf(":") + 1);
+                // The value is split at the first colon after a drive letter's, so the rest of the
+                // store path must contain no colon.
+                string pstpath = ExportState.SelectedFolderPath.Substring(0, ExportState.SelectedFolderPath.IndexOf(":", 2));
+                string folder = ExportState.SelectedFolderPath.Substring(ExportState.SelectedFolderPath.IndexOf(":", 2) + 1);
                 string year = pstpath.Substring(pstpath.LastIndexOf(@"\") + 1);
-                year = year.Substring(0, year.LastIndexOf(" Backup"));
+                year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
                 ExportState.CurrentOutputName = year + ".eml";
                 DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
                 SOTEMBASEPATH = SOTEMBASEPATH + year + @"\";
@@ -374,25 +373,26 @@ namespace PstExport
                     {
 
                         string year = folderName.Substring(folderName.LastIndexOf(@"\") + 1);
-                        // Throws when the file name has no " Backup".
-                        year = year.Substring(0, year.LastIndexOf(" Backup"));
+                        // A file name without " Backup" loses only its extension.
+                        year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
                         ExportState.CurrentOutputName = year + ".eml";
                         DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
 
                         myselet_pst = SOTEMBASEPATH + year + @"\";
+                        pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(folderName);
 
                     }
 
                 }
-                pst.Dispose();
+                pst?.Dispose();
             }
             else
             {
-                string pstpath = ExportState.SelectedFolderPath.Substring(0, ExportState.SelectedFolderPath.IndexOf(":"));
-                string folder = ExportState.SelectedFolderPath.Substring(ExportState.SelectedFolderPath.IndexOf(":") + 1);
+                string pstpath = ExportState.SelectedFolderPath.Substring(0, ExportState.SelectedFolderPath.IndexOf(":", 2));
+                string folder = ExportState.SelectedFolderPath.Substring(ExportState.SelectedFolderPath.IndexOf(":", 2) + 1);
                 string year = pstpath.Substring(pstpath.LastIndexOf(@"\") + 1);
-                year = year.Substring(0, year.LastIndexOf(" Backup"));
+                year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
                 ExportState.CurrentOutputName = year + ".eml";
                 DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
                 SOTEMBASEPATH = SOTEMBASEPATH + year + @"\";
