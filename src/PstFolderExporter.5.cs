@@ -38,7 +38,7 @@ namespace PstExport
             c_path_temp = basePath + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181)) + StringTable.GetString(159);
             string outputPath = c_path_temp;
             // If the output folder already exists, only its files are deleted and subfolders stay.
-            // Otherwise it is created and OutputFolder gains the 422 suffix.
+            // Otherwise it is created. Either way OutputFolder gains the 422 suffix.
             if (Directory.Exists(OutputFolder + StringTable.GetString(407)))
             {
                 var files = Directory.GetFiles(OutputFolder + StringTable.GetString(422));
@@ -46,6 +46,7 @@ namespace PstExport
                 {
                     File.Delete(file);
                 }
+                OutputFolder += StringTable.GetString(422);
             }
             else
             {
@@ -128,8 +129,10 @@ namespace PstExport
                                             {
 
                                                 // This is reached only when no candidate template
-                                                // could be opened.
+                                                // could be opened: no database can be made, so the
+                                                // import stops here.
                                                 var result = MessageBox.Show(StringTable.GetString(726), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                                return;
                                             }
 
                                         }
