@@ -13,14 +13,16 @@ namespace PstExport
             string destDir = null;
             ExportState.ProcessedCount = 0;
             // The folder name carries the time to the second, so a run at 14:05:09 on 7 March 2023
-            // writes under "OST_PST\07032023-140509".
-            if (!Directory.Exists(ExportState.OutputRoot + "OST_PST" + "\\" + DateTime.Now.ToString("ddMMyyyy-HHmmss")))
+            // writes under "OST_PST\07032023-140509". The time is read once, so the folder made
+            // here is the one used below.
+            string runTime = DateTime.Now.ToString("ddMMyyyy-HHmmss");
+            if (!Directory.Exists(ExportState.OutputRoot + "OST_PST" + "\\" + runTime))
             {
                 // CreateDirectory also builds every missing parent, so this single call makes the
                 // whole chain down to ExportSubFolder.
-                Directory.CreateDirectory(ExportState.OutputRoot + "OST_PST" + "\\" + DateTime.Now.ToString("ddMMyyyy-HHmmss") + "\\" + ExportState.ExportSubFolder + "\\");
+                Directory.CreateDirectory(ExportState.OutputRoot + "OST_PST" + "\\" + runTime + "\\" + ExportState.ExportSubFolder + "\\");
             }
-            destDir = ExportState.OutputRoot + "OST_PST" + "\\" + DateTime.Now.ToString("ddMMyyyy-HHmmss") + "\\" + ExportState.ExportSubFolder + "\\";
+            destDir = ExportState.OutputRoot + "OST_PST" + "\\" + runTime + "\\" + ExportState.ExportSubFolder + "\\";
             // Keeps the run-level folder, because destDir may be narrowed to a per-file subfolder
             // and Explorer should open the top of the run.
             string objFolderPath = destDir;
@@ -44,6 +46,10 @@ namespace PstExport
                     {
                         string strPath = path.Substring(path.LastIndexOf(@"\") + 1);
                         ExportState.CurrentFileName = strPath;
+                        // The stores of the previous file entry are closed first, which writes
+                        // its converted store.
+                        objCreatePS?.Dispose();
+                        objLoadPS?.Dispose();
                         objLoadPS = PersonalStorage.FromFile(path);
                         // The extension is cut at the last dot, so "mail.ost" gives
                         // "mail-Converted.pst". A file name with no dot makes Substring throw.
@@ -123,11 +129,12 @@ namespace PstExport
         public static void ConvertPstFilesToFolder()
         {
             string destDir = null;
-            if (!Directory.Exists(ExportState.OutputRoot + "OST_PST" + "\\" + DateTime.Now.ToString("ddMMyyyy-HHmmss")))
+            string runTime = DateTime.Now.ToString("ddMMyyyy-HHmmss");
+            if (!Directory.Exists(ExportState.OutputRoot + "OST_PST" + "\\" + runTime))
             {
-                Directory.CreateDirectory(ExportState.OutputRoot + "OST_PST" + "\\" + DateTime.Now.ToString("ddMMyyyy-HHmmss") + "\\" + ExportState.ExportSubFolder + "\\");
+                Directory.CreateDirectory(ExportState.OutputRoot + "OST_PST" + "\\" + runTime + "\\" + ExportState.ExportSubFolder + "\\");
             }
-            destDir = ExportState.OutputRoot + "OST_PST" + "\\" + DateTime.Now.ToString("ddMMyyyy-HHmmss") + "\\" + ExportState.ExportSubFolder + "\\";
+            destDir = ExportState.OutputRoot + "OST_PST" + "\\" + runTime + "\\" + ExportState.ExportSubFolder + "\\";
             string dest = destDir;
             // Any existing temp folder is cleared of its files only. Files that cannot be deleted
             // are left in place, and the error is ignored.
@@ -181,6 +188,7 @@ namespace PstExport
                         objCreateFolderPath = destDir + strPath + @"\";
                         // This opens the source file itself. The folder entries that follow export
                         // from it into objCreateFolderPath.
+                        objCreatePS?.Dispose();
                         objCreatePS = PersonalStorage.FromFile(path);
 
                     }
