@@ -65,8 +65,9 @@ namespace PstExport
                     if (!sourceFile.Contains(StringTable.Get(159)))
                     {
                         // A folder entry is copied from the source opened by the most recent file
-                        // entry. A file entry must come before its folder entries, since sourcePst
-                        // is still null before the first file is opened.
+                        // entry. Entries before the first file, or after a file that failed to
+                        // open, are skipped.
+                        if (sourcePst == null) continue;
                         FolderInfoCollection subFolders = sourcePst.RootFolder.GetSubFolders();
                         // With SanitizeNames set, only folder entries containing
                         // StringTable.Get(249) are copied.
@@ -97,6 +98,7 @@ namespace PstExport
                         {
                             pstName = fileName;
                             sourceName = fileName;
+                            targetPst?.Dispose();
                             targetPst = PersonalStorage.Create(Temp_SplittingOutputDirectory + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1192), StandardIpmFolder.Calendar);
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1203), StandardIpmFolder.Contacts);
@@ -108,15 +110,16 @@ namespace PstExport
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1289), StandardIpmFolder.Outbox);
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1308), StandardIpmFolder.SentItems);
                         }
+                        sourcePst?.Dispose();
+                        sourcePst = null;
                         try
                         {
                             sourcePst = PersonalStorage.FromFile(sourceFile);
                         }
                         catch (Exception ex)
                         {
-                            // A source that fails to open is skipped, but sourcePst still refers
-                            // to the previously opened file (or null). Folder entries that follow
-                            // are then read from that earlier source.
+                            // A source that fails to open is skipped, and sourcePst stays null,
+                            // so the folder entries that follow are skipped too.
                             continue;
                         }
                     }
@@ -150,7 +153,7 @@ namespace PstExport
                     targetFolder = targetPst.RootFolder.GetSubFolder(fileName);
                 }
                 // In combined mode these calls run after the per-file subfolder is looked up, so
-                // targetFolder ends as the SentItems folder rather than that subfolder.
+                // targetFolder is pointed at that subfolder again after them.
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1192), StandardIpmFolder.Calendar);
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1203), StandardIpmFolder.Contacts);
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1220), StandardIpmFolder.DeletedItems);
@@ -160,15 +163,16 @@ namespace PstExport
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1276), StandardIpmFolder.Notes);
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1289), StandardIpmFolder.Outbox);
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1308), StandardIpmFolder.SentItems);
+                if (!ExportState.SplitByFile) targetFolder = targetPst.RootFolder.GetSubFolder(fileName);
                 sourceName = fileName;
                 if (!ExportState.SanitizeNames) CopyFolderTree(subFolders, folderPath, targetFolder, sourcePst, targetPst, Temp_SplittingOutputDirectory, pstName, sourceName);
                 else if (folderPath.Contains(StringTable.Get(249))) CopyFolderTree(subFolders, folderPath, targetFolder, sourcePst, targetPst, Temp_SplittingOutputDirectory, pstName, sourceName);
                 sourcePst.Dispose();
             }
-            // Only the last opened source and target are disposed here. Both must be non-null, so
-            // at least one source file must have been processed.
-            sourcePst.Dispose();
-            targetPst.Dispose();
+            // The last opened source and target are disposed here; either is null when no source
+            // file was opened.
+            sourcePst?.Dispose();
+            targetPst?.Dispose();
             // The reported saved count is taken from FolderItemCount as it stands after all
             // copying.
             ExportState.SavedCount = ExportState.FolderItemCount;
@@ -258,12 +262,13 @@ namespace PstExport
                         sourceName = Temp_SplittingOutEmailFromSplittingPstDirectory + fileName + StringTable.Get(159);
                         // Unlike SplitToPst, an open failure here is not caught and ends the whole
                         // export.
+                        sourcePst?.Dispose();
                         sourcePst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(sourceFile);
                     }
                 }
                 // Only the last opened source is disposed. If DateFilters held no file entry,
                 // sourcePst is null here.
-                sourcePst.Dispose();
+                sourcePst?.Dispose();
             }
             else
             {
