@@ -153,7 +153,7 @@ namespace PstExport
 
                                                         if (string.IsNullOrEmpty(attachment.LongFileName) == false)
 
-                                                            if (attachment.LongFileName.Contains(".") == false)
+                                                            if (attachment.LongFileName.Contains(".") == true)
                                                             {
                                                                 System.IO.Directory.CreateDirectory(outputFolder + "Attachments");
 
@@ -238,7 +238,9 @@ namespace PstExport
                     ExportState.FolderItemCount = itemCount;
                     int offset = 0;
 
-                    string relativePath = folderPath.Remove(0, 1);
+                    // The folder's path without the server marker, which SanitizeNames may have
+                    // removed already.
+                    string relativePath = folderPath.Replace("-SVR-\\", "");
 
                     FolderInfo targetFolder = null;
 
@@ -256,7 +258,7 @@ namespace PstExport
                                 targetFolder = subFolder;
 
                             else
-                                targetFolder = (part != parts[parts.Length - 1]) ? targetFolder.AddSubFolder(part) : targetFolder.AddSubFolder(part, Aspose.Email.Storage.Pst.StandardIpmFolder.Appointments);
+                                targetFolder = (part != parts[parts.Length - 1]) ? targetFolder.AddSubFolder(part) : targetFolder.AddSubFolder(part, Aspose.Email.Storage.Pst.StandardIpmFolder.Contacts);
                         }
 
                         else
@@ -279,7 +281,7 @@ namespace PstExport
                     {
                         try
                         {
-                            targetFolder = targetPst.RootFolder.AddSubFolder(relativePath, Aspose.Email.Storage.Pst.StandardIpmFolder.Appointments);
+                            targetFolder = targetPst.RootFolder.AddSubFolder(relativePath, Aspose.Email.Storage.Pst.StandardIpmFolder.Contacts);
                         }
                         catch
                         {
