@@ -18,6 +18,8 @@ namespace PstExport
         /// </summary>
         public static void CopyFolderTree(FolderInfoCollection folders, string selectedPath, FolderInfo targetFolder, PersonalStorage sourceStorage, PersonalStorage targetStorage, string outputDirectory, string outputFileName, string rootFolderName)
         {
+            // The caller closes its own storage; a split file started here is closed here.
+            PersonalStorage callerStorage = targetStorage;
             foreach (FolderInfo folder in folders)
             {
                 // While paused, the loop pumps UI messages so the pause and cancel controls keep
@@ -94,10 +96,9 @@ namespace PstExport
                         for (int j = 0; j < parts.Count; j++)
                         {
                             string partName = parts[j];
-                            // The first segment is resolved directly under the storage root. The
-                            // comparison is by text, so any later segment equal to the first is
-                            // also resolved from the root.
-                            if (partName != parts[0])
+                            // The first segment is resolved directly under the storage root, and
+                            // every later one under the folder before it.
+                            if (j != 0)
                             {
                                 FolderInfo existing = targetFolder.GetSubFolder(partName);
                                 if (existing != null) { targetFolder = existing; }
@@ -117,6 +118,7 @@ namespace PstExport
                                     else if (partName.Contains("Sent Items")) { targetFolder = targetStorage.RootFolder.AddSubFolder(partName, "Sent"); }
                                     else if (partName.Contains("Contacts")) { targetFolder = targetStorage.RootFolder.AddSubFolder(partName, "Contacts"); }
                                     else if (!partName.Contains("Calendar")) { targetFolder = targetStorage.RootFolder.AddSubFolder(partName); }
+                                    else { targetFolder = targetStorage.RootFolder; }
                                 }
                             }
                         }
@@ -184,12 +186,14 @@ namespace PstExport
                                                 // Drops any earlier "(n)" suffix so counters don't
                                                 // pile up before the next number is appended.
                                                 outputFileName = outputFileName.Split('(')[0];
-                                                outputFileName = outputFileName + "(" + DatabaseCounter + ").pst";
+                                                outputFileName = outputFileName + "(" + DatabaseCounter + ")";
                                                 DatabaseCounter = DatabaseCounter + 1;
                                                 // The new storage and name are local to this call.
                                                 // Later items, sibling folders and recursive calls
                                                 // made from here use the new file; the caller keeps
-                                                // its own.
+                                                // its own. A split file this call started before is
+                                                // closed first.
+                                                if (targetStorage != callerStorage) targetStorage.Dispose();
                                                 targetStorage = PersonalStorage.Create(outputDirectory + outputFileName + ".pst", FileFormatVersion.Unicode);
                                                 if (!ExportState.MergeIntoRoot)
                                                 {
@@ -260,6 +264,7 @@ namespace PstExport
                     CopyFolderTree(subFolders, selectedPath, targetFolder, sourceStorage, targetStorage, outputDirectory, outputFileName, rootFolderName);
                 }
             }
+            if (targetStorage != callerStorage) targetStorage.Dispose();
         }
     }
 }
