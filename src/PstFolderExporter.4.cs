@@ -22,9 +22,10 @@ namespace PstExport
 
                 string fileName = folderPath.Substring(folderPath.LastIndexOf(@"\") + 1);
 
-                // A temp file left from an earlier run is overwritten.
+                // File.Copy does not overwrite, so a temp file left from an earlier run makes this
+                // throw, and the catch then ends the method with nothing rebuilt.
                 if (File.Exists(folderPath + "\\" + documentName + ".pdf"))
-                    File.Copy(folderPath + "\\" + documentName + ".pdf", attachmentFolder + "tempfile.pdf", true);
+                    File.Copy(folderPath + "\\" + documentName + ".pdf", attachmentFolder + "tempfile.pdf");
 
                 // Pages are read from the temp copy so the original path can be rewritten at the
                 // end, once the reader is closed.
