@@ -37,14 +37,16 @@ namespace PstExport.Tests
         }
 
         /// <summary>
-        /// Writes "Mail Backup.pst" with the items in Top of Personal Folders\Inbox and returns its
-        /// path with backslashes, as the drivers take it.
+        /// Writes "Mail Backup.pst" (or NAME.pst) with the items in Top of Personal Folders\Inbox and
+        /// returns its path with backslashes, as the drivers take it.
         /// </summary>
-        protected string Store(params string[] items)
+        protected string Store(params string[] items) => StoreAs("Mail Backup", items);
+
+        protected string StoreAs(string name, params string[] items)
         {
-            File.WriteAllText(Folder + "Mail Backup.pst",
+            File.WriteAllText(Folder + name + ".pst",
                 "<store><folder name=\"Top of Personal Folders\"><folder name=\"Inbox\">" + string.Concat(items) + "</folder></folder></store>");
-            return (Folder + "Mail Backup.pst").Replace('/', '\\');
+            return (Folder + name + ".pst").Replace('/', '\\');
         }
 
         protected static string Mail(string subject, string sender, string sent, string body, string attachment = "") =>

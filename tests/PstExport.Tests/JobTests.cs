@@ -34,12 +34,20 @@ namespace PstExport.Tests
         {
             ExportState.DateFilters.Add(Store(Mail("Report", "Ann Lee", "2024-03-01T10:00:00", "First draft"), Contact("Bob Smith")));
             ExportState.DateFilters.Add("-SVR-\\Top of Personal Folders/Inbox");
+            ExportState.DateFilters.Add(StoreAs("Archive", Contact("Eve Stone")));
+            ExportState.DateFilters.Add("-SVR-\\Top of Personal Folders/Inbox");
             Run(PstFolderExporter.ConvertPstFiles);
 
+            // The first store's copy is written too, before the second store opens.
             MapiContact contact = ConvertedContact();
             Assert.Equal("Bob Smith", contact.NameInfo.DisplayName);
             Assert.Equal("+1 555 0100", contact.Telephones.MobileTelephoneNumber);
             Assert.Equal("bob@example.com", contact.ElectronicAddresses.Email1.EmailAddress);
+            Assert.Contains("Eve Stone", File.ReadAllText(Files("Archive-Converted.pst").Single()));
+            // The copy keeps the folder's own path, and the folder is a contacts folder.
+            string converted = File.ReadAllText(Files("Mail Backup-Converted.pst").Single());
+            Assert.Contains("<folder name=\"Top of Personal Folders\"", converted);
+            Assert.Contains("<folder name=\"Inbox\" class=\"IPF.Contact\">", converted);
         }
 
         [Fact]

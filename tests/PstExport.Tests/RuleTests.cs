@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PstExport.Tests
@@ -47,8 +49,21 @@ namespace PstExport.Tests
             ExportState.DateFilters.Add("\\Top of Personal Folders/Inbox");
             ExportState.NameFormat = "5";
             Run(PstFolderExporter.ExportPstFolders2);
+            // A culture that writes its dates with dots names the file from the same three parts.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            Run(PstFolderExporter.ExportPstFolders2);
 
-            Assert.Equal(new[] { "03-01-2024Ann LeeReport.mhtml" }, Files("*.mhtml").Select(Path.GetFileName));
+            Assert.Equal(new[] { "01-03-2024Ann LeeReport.mhtml", "03-01-2024Ann LeeReport.mhtml" }, Files("*.mhtml").Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void AStoreNameWithoutBackupNamesItsFolderWithoutTheExtension()
+        {
+            ExportState.DateFilters.Add(StoreAs("Archive", Mail("Report", "Ann Lee", "2024-03-01T10:00:00", "x")));
+            ExportState.DateFilters.Add("\\Top of Personal Folders/Inbox");
+            Run(PstFolderExporter.ExportPstFolders2);
+
+            Assert.Equal("Archive", Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(Files("Report.mhtml").Single()))));
         }
 
         [Fact]
@@ -84,6 +99,12 @@ namespace PstExport.Tests
 
             Assert.Empty(Files("*.pdf"));
             Assert.Contains("Opertaion Cancelled By User !", Messages);
+            Assert.True(ExportState.IsCompleted);
+
+            // Cancelled before its first store opens, the MHTML driver ends the same way.
+            ExportState.IsCompleted = false;
+            Run(PstFolderExporter.ExportPstFolders2);
+            Assert.Contains("Extraction Cancelled", Messages);
             Assert.True(ExportState.IsCompleted);
         }
 
