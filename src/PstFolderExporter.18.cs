@@ -57,6 +57,8 @@ namespace PstExport
                                 }
                                 catch { }
                             }
+                            // The leading empty segment names no folder.
+                            if (part.Length == 0) { continue; }
                             // Existing folders are reused. Drafts, Inbox and Sent Items get a
                             // typed container class. Contacts and Calendar segments create
                             // nothing, so later segments nest under the parent.
@@ -198,13 +200,15 @@ namespace PstExport
                                                 if (!ExportState.MergeIntoRoot)
                                                 {
                                                     // The rebuild uses the raw pathParts without the
-                                                    // sanitizing above. Only Drafts and Inbox get typed
-                                                    // containers, so the layout in a split file can
-                                                    // differ from the first file's.
+                                                    // sanitizing above, less the leading empty segment.
+                                                    // Only Drafts and Inbox get typed containers, so the
+                                                    // layout in a split file can differ from the first
+                                                    // file's.
                                                     targetFolder = targetStorage.RootFolder.GetSubFolder(rootFolderName);
                                                     if (targetFolder == null) { targetFolder = targetStorage.RootFolder.AddSubFolder(rootFolderName); }
                                                     foreach (string segment in pathParts)
                                                     {
+                                                        if (segment.Length == 0) continue;
                                                         var existing = targetFolder.GetSubFolder(segment);
                                                         if (existing != null) { targetFolder = existing; }
                                                         else if (segment.Contains("Drafts")) { targetFolder = targetFolder.AddSubFolder(segment, "Drafts"); }
@@ -214,8 +218,13 @@ namespace PstExport
                                                 }
                                                 else
                                                 {
+                                                    // The first named segment is made under the new
+                                                    // file's root, and each later one under the one
+                                                    // before.
+                                                    targetFolder = targetStorage.RootFolder;
                                                     foreach (string segment in pathParts)
                                                     {
+                                                        if (segment.Length == 0) continue;
                                                         if (segment != pathParts[0])
                                                         {
                                                             var existing = targetFolder.GetSubFolder(segment);
