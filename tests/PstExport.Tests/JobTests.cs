@@ -36,6 +36,9 @@ namespace PstExport.Tests
             ExportState.DateFilters.Add("-SVR-\\Top of Personal Folders/Inbox");
             ExportState.DateFilters.Add(StoreAs("Archive", Contact("Eve Stone")));
             ExportState.DateFilters.Add("-SVR-\\Top of Personal Folders/Inbox");
+            File.WriteAllText(Folder + "Flat.pst", "<store><folder name=\"Inbox\">" + Contact("Ann Lee") + "</folder></store>");
+            ExportState.DateFilters.Add((Folder + "Flat.pst").Replace('/', '\\'));
+            ExportState.DateFilters.Add("-SVR-\\Inbox");
             Run(PstFolderExporter.ConvertPstFiles);
 
             // The first store's copy is written too, before the second store opens.
@@ -48,6 +51,7 @@ namespace PstExport.Tests
             string converted = File.ReadAllText(Files("Mail Backup-Converted.pst").Single());
             Assert.Contains("<folder name=\"Top of Personal Folders\"", converted);
             Assert.Contains("<folder name=\"Inbox\" class=\"IPF.Contact\">", converted);
+            Assert.Contains("<folder name=\"Inbox\" class=\"IPF.Contact\">", File.ReadAllText(Files("Flat-Converted.pst").Single()));
         }
 
         [Fact]
