@@ -18,23 +18,21 @@ namespace PstExport
         public static void ImportPstToNotes()
         {
 
-            DateTime dt;
+            DateTime dt = DateTime.Now;
             string c_path_temp = null;
             ExportState.ProcessedCount = 0;
             // Each run writes into a subfolder of WorkingFolder named from the current time in
-            // format 181. c_path_temp below rebuilds the same name with the trailing separator
-            // 159.
-            if (!Directory.Exists(ExportState.WorkingFolder + StringTable.GetString(162) + DateTime.Now.ToString(StringTable.GetString(181))))
+            // format 181, read once. c_path_temp below rebuilds the same name with the trailing
+            // separator 159, so the databases are made in the folder created here.
+            if (!Directory.Exists(ExportState.WorkingFolder + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181))))
             {
                 string rootPath;
                 rootPath = ExportState.WorkingFolder;
 
-                dt = DateTime.Now;
                 Directory.CreateDirectory(rootPath + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181)) + StringTable.GetString(159));
             }
             string basePath = ExportState.WorkingFolder;
 
-            dt = DateTime.Now;
             c_path_temp = basePath + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181)) + StringTable.GetString(159);
             string outputPath = c_path_temp;
             // If the output folder already exists, only its files are deleted and subfolders stay.

@@ -13,21 +13,18 @@ namespace PstExport
         /// </summary>
         public static void SplitToPst()
         {
-            DateTime Temp_DateTimeValue;
+            DateTime Temp_DateTimeValue = DateTime.Now;
             string Temp_SplittingOutputDirectory = null;
             string outputRoot = ExportState.OutputRoot;
             string folderPrefix = StringTable.Get(162);
-            // The checked, created and later used paths each read DateTime.Now separately. They
-            // name the same directory only while the value formatted with StringTable.Get(181)
-            // does not change between the calls.
-            if (!Directory.Exists(outputRoot + folderPrefix + DateTime.Now.ToString(StringTable.Get(181))))
+            // The checked, created and later used paths share one reading of DateTime.Now, so they
+            // name the same directory, which the new mailbox files below need.
+            if (!Directory.Exists(outputRoot + folderPrefix + Temp_DateTimeValue.ToString(StringTable.Get(181))))
             {
                 string rootPath = ExportState.OutputRoot;
-                Temp_DateTimeValue = DateTime.Now;
                 DirectoryInfo createdDirectory = Directory.CreateDirectory(rootPath + StringTable.Get(162) + Temp_DateTimeValue.ToString(StringTable.Get(181)) + StringTable.Get(159));
             }
             string basePath = ExportState.OutputRoot;
-            Temp_DateTimeValue = DateTime.Now;
             Temp_SplittingOutputDirectory = basePath + StringTable.Get(162) + Temp_DateTimeValue.ToString(StringTable.Get(181)) + StringTable.Get(159);
             string outputDirectory = Temp_SplittingOutputDirectory;
             string pstName = null;
