@@ -35,9 +35,9 @@ namespace PstExport
                     ExportState.FolderItemCount = 0;
                     ExportState.SavedCount = 0;
                     ExportState.CurrentFolderName = folder.DisplayName;
-                    // The leading "/" yields an empty first element: "/Inbox/Work" splits into "",
-                    // "Inbox", "Work".
-                    string[] pathParts = selectedPath.Split('/');
+                    // Empty elements, such as the one before the leading "/", name no folder:
+                    // "/Inbox/Work" splits into "Inbox", "Work".
+                    string[] pathParts = selectedPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                     string part;
                     if (!ExportState.MergeIntoRoot)
                     {
@@ -51,14 +51,11 @@ namespace PstExport
                                     part = part.Replace("Root - ", "");
                                     part = part.Replace("Deleted Items", "");
                                     part = part.Replace("Outbox", "");
-                                    // Skips segments that are empty after stripping, including the
-                                    // leading empty one.
+                                    // Skips segments that are empty after stripping.
                                     if (part.Length == 0) { continue; }
                                 }
                                 catch { }
                             }
-                            // The leading empty segment names no folder.
-                            if (part.Length == 0) { continue; }
                             // Existing folders are reused. Drafts, Inbox and Sent Items get a
                             // typed container class. Contacts and Calendar segments create
                             // nothing, so later segments nest under the parent.
@@ -200,15 +197,13 @@ namespace PstExport
                                                 if (!ExportState.MergeIntoRoot)
                                                 {
                                                     // The rebuild uses the raw pathParts without the
-                                                    // sanitizing above, less the leading empty segment.
-                                                    // Only Drafts and Inbox get typed containers, so the
-                                                    // layout in a split file can differ from the first
-                                                    // file's.
+                                                    // sanitizing above. Only Drafts and Inbox get typed
+                                                    // containers, so the layout in a split file can
+                                                    // differ from the first file's.
                                                     targetFolder = targetStorage.RootFolder.GetSubFolder(rootFolderName);
                                                     if (targetFolder == null) { targetFolder = targetStorage.RootFolder.AddSubFolder(rootFolderName); }
                                                     foreach (string segment in pathParts)
                                                     {
-                                                        if (segment.Length == 0) continue;
                                                         var existing = targetFolder.GetSubFolder(segment);
                                                         if (existing != null) { targetFolder = existing; }
                                                         else if (segment.Contains("Drafts")) { targetFolder = targetFolder.AddSubFolder(segment, "Drafts"); }
@@ -218,13 +213,8 @@ namespace PstExport
                                                 }
                                                 else
                                                 {
-                                                    // The first named segment is made under the new
-                                                    // file's root, and each later one under the one
-                                                    // before.
-                                                    targetFolder = targetStorage.RootFolder;
                                                     foreach (string segment in pathParts)
                                                     {
-                                                        if (segment.Length == 0) continue;
                                                         if (segment != pathParts[0])
                                                         {
                                                             var existing = targetFolder.GetSubFolder(segment);
