@@ -15,37 +15,31 @@ namespace PstExport
         public static string DestinationPath { get => OutputRoot; set => OutputRoot = value; }
         public static string OutputPath { get => OutputRoot; set => OutputRoot = value; }
         public static string WorkingFolder { get => OutputRoot; set => OutputRoot = value; }
-        public static string ca85bc538582629263ec64d2163bbd283 { get => OutputRoot; set => OutputRoot = value; }
 
         // The export subfolder's name.
         public static string ExportFolderName;
         public static string FormatName { get => ExportFolderName; set => ExportFolderName = value; }
         public static string SourceFileName { get => ExportFolderName; set => ExportFolderName = value; }
         public static string ExportSubFolder { get => ExportFolderName; set => ExportFolderName = value; }
-        public static string ce0236053169382a838b45b8d3f4a8564 { get => ExportFolderName; set => ExportFolderName = value; }
 
         // The single selection: store, marker, folder.
         public static string SelectedPath;
         public static string SelectedFolderPath { get => SelectedPath; set => SelectedPath = value; }
         public static string SelectedItemPath { get => SelectedPath; set => SelectedPath = value; }
         public static string SingleSource { get => SelectedPath; set => SelectedPath = value; }
-        public static string c89d6f4325c7394e44ba02d19fe139b8a { get => SelectedPath; set => SelectedPath = value; }
 
         // The file shown as in progress.
         public static string CurrentFileName;
         public static string CurrentOutputName { get => CurrentFileName; set => CurrentFileName = value; }
         public static string CurrentItemName { get => CurrentFileName; set => CurrentFileName = value; }
-        public static string cba2f7e2d481f7d0f8a66f7ff8a4bc297 { get => CurrentFileName; set => CurrentFileName = value; }
 
         // The MessageBox caption.
         public static string AppTitle = "PST Export";
         public static string MessageCaption { get => AppTitle; set => AppTitle = value; }
-        public static string c78e0c7b8cbcbc1b80f679ada40e7e1e9 { get => AppTitle; set => AppTitle = value; }
 
         // Set once a driver has finished and its message was closed.
         public static bool IsCompleted;
         public static bool ExportCompleted { get => IsCompleted; set => IsCompleted = value; }
-        public static bool c458b722b30aa6415e06183dfe9dfcc18 { get => IsCompleted; set => IsCompleted = value; }
 
         // List mode: store files and folder entries in order. With UseDateFilter: the item filters.
         public static List<string> DateFilters = new List<string>();

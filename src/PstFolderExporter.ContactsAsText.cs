@@ -51,18 +51,18 @@ namespace PstExport
                         }
                         // An exact match exports this folder; otherwise the else branch recurses
                         // only into folders whose path occurs inside the selected one.
-                        if (selectedPath == StringTable.cc32352ba153899780f9a540a9e4fc1d4(1829) + folderInfo.RetrieveFullPath().Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)))
+                        if (selectedPath == StringTable.Get(1829) + folderInfo.RetrieveFullPath().Replace(StringTable.Get(159), StringTable.Get(156)))
                         {
                             folderPath = selectedPath;
                             if (ExportState.SanitizeNames)
                                 try
                                 {
-                                    folderPath = folderPath.Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1844), "");
-                                    folderPath = folderPath.Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1829), "");
-                                    folderPath = folderPath.Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1861), "");
-                                    folderPath = folderPath.Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1892), "");
-                                    folderPath = folderPath.Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1921), "");
-                                    folderPath = folderPath.Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1946), "");
+                                    folderPath = folderPath.Replace(StringTable.Get(1844), "");
+                                    folderPath = folderPath.Replace(StringTable.Get(1829), "");
+                                    folderPath = folderPath.Replace(StringTable.Get(1861), "");
+                                    folderPath = folderPath.Replace(StringTable.Get(1892), "");
+                                    folderPath = folderPath.Replace(StringTable.Get(1921), "");
+                                    folderPath = folderPath.Replace(StringTable.Get(1946), "");
 
                                     // A path emptied by the cleaning leaves this folder
                                     // unexported.
@@ -79,10 +79,10 @@ namespace PstExport
                             // folderPath must contain the separator: a LastIndexOf of -1 makes
                             // Substring throw, and nothing in this method catches it.
                             parentPath = folderPath.Substring(0,
-                                folderPath.LastIndexOf(StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)));
+                                folderPath.LastIndexOf(StringTable.Get(156)));
                             string fileRelativePath = parentPath +
-                                StringTable.cc32352ba153899780f9a540a9e4fc1d4(159) + folderInfo.DisplayName +
-                                StringTable.cc32352ba153899780f9a540a9e4fc1d4(1969);
+                                StringTable.Get(159) + folderInfo.DisplayName +
+                                StringTable.Get(1969);
                             // Both the directory and the file are checked before anything is
                             // created on disk.
                             if (!StaysInsideRoot(outputRoot, parentPath) || !StaysInsideRoot(outputRoot, fileRelativePath))
@@ -95,7 +95,7 @@ namespace PstExport
                                 outputRoot + fileRelativePath);
                             try
                             {  
-                                sw.WriteLine(StringTable.cc32352ba153899780f9a540a9e4fc1d4(1978));
+                                sw.WriteLine(StringTable.Get(1978));
                                 while (true)
                                 {
                                     MessageInfoCollection messageInfoCollection;
@@ -150,11 +150,11 @@ namespace PstExport
                                                         try
                                                         {
                                                             sw.WriteLine(
-                                                                mapicontact.NameInfo.DisplayName + StringTable.cc32352ba153899780f9a540a9e4fc1d4(2069) +
-                                                                mapicontact.Telephones.MobileTelephoneNumber + StringTable.cc32352ba153899780f9a540a9e4fc1d4(2069) +
-                                                                mapicontact.Telephones.HomeTelephoneNumber + StringTable.cc32352ba153899780f9a540a9e4fc1d4(2074) +
-                                                                mapicontact.ElectronicAddresses.Email1.EmailAddress + StringTable.cc32352ba153899780f9a540a9e4fc1d4(2074) +
-                                                                StringTable.cc32352ba153899780f9a540a9e4fc1d4(2074));
+                                                                mapicontact.NameInfo.DisplayName + StringTable.Get(2069) +
+                                                                mapicontact.Telephones.MobileTelephoneNumber + StringTable.Get(2069) +
+                                                                mapicontact.Telephones.HomeTelephoneNumber + StringTable.Get(2074) +
+                                                                mapicontact.ElectronicAddresses.Email1.EmailAddress + StringTable.Get(2074) +
+                                                                StringTable.Get(2074));
                                                             // SavedCount rises only after the line is written,
                                                             // while ProcessedCount rises for every chosen
                                                             // contact, even one whose write failed.
@@ -179,7 +179,7 @@ namespace PstExport
                                     ((IDisposable)sw).Dispose();
                             }
                         }
-                        else if (selectedPath.Contains(folderInfo.RetrieveFullPath().Replace(StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), StringTable.cc32352ba153899780f9a540a9e4fc1d4(156))))
+                        else if (selectedPath.Contains(folderInfo.RetrieveFullPath().Replace(StringTable.Get(159), StringTable.Get(156))))
                             if (folderInfo.HasSubFolders)
                                 ExportFolders3(folderInfo.GetSubFolders(), selectedPath, outputRoot, pst);
                     }  //End For Each in FolderCollecton

@@ -6,24 +6,24 @@ namespace PstExport
         /// Builds a dated export root under the base path, exports message folders from one or more
         /// mailbox files into per-file subfolders of that root, reports the outcome and then opens
         /// the root. With UseDateFilter off it walks the DateFilters list; with it on it handles
-        /// the single file/subfolder pair held in c89d6f4325c7394e44ba02d19fe139b8a.
+        /// the single file/subfolder pair held in SelectedPath.
         /// </summary>
         public static void SplitPstByFolder()
         {
             string strfilepath = null;
-            PstExport.ExportState.ProcessedCount = 0;
+            ExportState.ProcessedCount = 0;
 
-            string ec = PstExport.ExportState.ca85bc538582629263ec64d2163bbd283;
-            string ed = PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162); 
+            string ec = ExportState.OutputRoot;
+            string ed = StringTable.Get(162); 
 
-            if (!System.IO.Directory.Exists(ec + ed + System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181))))
+            if (!System.IO.Directory.Exists(ec + ed + System.DateTime.Now.ToString( StringTable.Get(181))))
             {
-                string[] pth1 = { PstExport.ExportState.ca85bc538582629263ec64d2163bbd283, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162), System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181)), PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), PstExport.ExportState.ce0236053169382a838b45b8d3f4a8564, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159) };
+                string[] pth1 = { ExportState.OutputRoot, StringTable.Get(162), System.DateTime.Now.ToString( StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159) };
                 System.IO.Directory.CreateDirectory(string.Concat(pth1));
             }
 
-            string[] pth4 = { PstExport.ExportState.ca85bc538582629263ec64d2163bbd283, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162), System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181)), PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), PstExport.ExportState.ce0236053169382a838b45b8d3f4a8564, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)}; strfilepath = string.Concat(pth4); string export_folder = strfilepath;
-            if (!PstExport.ExportState.UseDateFilter)
+            string[] pth4 = { ExportState.OutputRoot, StringTable.Get(162), System.DateTime.Now.ToString( StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159)}; strfilepath = string.Concat(pth4); string export_folder = strfilepath;
+            if (!ExportState.UseDateFilter)
             {
                 Aspose.Email.Storage.Pst.PersonalStorage pst = null;
                 string sub_folder = null;
@@ -31,34 +31,34 @@ namespace PstExport
                 // file: it opens a new store and sets sub_folder. Any other entry is a folder name
                 // exported against the most recently opened store, so a file entry must come
                 // before its folder names.
-                foreach (string pth in PstExport.ExportState.DateFilters)
+                foreach (string pth in ExportState.DateFilters)
                 {
                     // Cancel is checked once per entry, and breaking out still reaches the cancel
                     // message below. The pause wait pumps the message loop so the form keeps
                     // responding while the export thread idles.
-                    if (PstExport.ExportState.IsCancelled) break;
-                    while (PstExport.ExportState.IsPaused) System.Windows.Forms.Application.DoEvents();
+                    if (ExportState.IsCancelled) break;
+                    while (ExportState.IsPaused) System.Windows.Forms.Application.DoEvents();
 
-                    if (!pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)))
+                    if (!pth.Contains(StringTable.Get(159)))
                     {
                         Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection = pst.RootFolder.GetSubFolders();
                         // Entries containing either of these two markers are never exported here.
                         // When SanitizeNames is set, the else binds to the inner if, so only
                         // entries that also contain marker 249 are exported.
-                        if (!pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(234)) && !pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439)))
-                            if (!PstExport.ExportState.SanitizeNames) ExportMessageFolders(folderInfoCollection, pth, sub_folder, pst);
-                            else if (pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportMessageFolders(folderInfoCollection, pth, sub_folder, pst);
+                        if (!pth.Contains(StringTable.Get(234)) && !pth.Contains(StringTable.Get(439)))
+                            if (!ExportState.SanitizeNames) ExportMessageFolders(folderInfoCollection, pth, sub_folder, pst);
+                            else if (pth.Contains(StringTable.Get(249))) ExportMessageFolders(folderInfoCollection, pth, sub_folder, pst);
                     }
                     else
                     {
                         // The folder name is the text after the last separator, cut at the last
                         // occurrence of marker 222. The file name must contain that marker, or
                         // LastIndexOf returns -1 and Substring throws ArgumentOutOfRangeException.
-                        string folder_name = pth.Substring(pth.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
-                        PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
+                        string folder_name = pth.Substring(pth.LastIndexOf(StringTable.Get(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(StringTable.Get(222)));
+                        ExportState.CurrentFileName = folder_name + StringTable.Get(225);
                         // sub_folder, not strfilepath, carries the per-file destination, so each
                         // new file entry starts again from the dated root.
-                        System.IO.Directory.CreateDirectory(strfilepath + folder_name); sub_folder = strfilepath + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        System.IO.Directory.CreateDirectory(strfilepath + folder_name); sub_folder = strfilepath + folder_name + StringTable.Get(159);
                         pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pth);
                     }
@@ -71,41 +71,41 @@ namespace PstExport
                 // comes before it and the subfolder name after it. The subfolder name may itself
                 // contain the marker. If the marker is absent, IndexOf returns -1 and Substring
                 // throws.
-                string path = PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.Substring(0, PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.IndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)));
-                string sub_folder_name = PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.Substring(PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.IndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)) + 1);
+                string path = ExportState.SelectedPath.Substring(0, ExportState.SelectedPath.IndexOf(StringTable.Get(156)));
+                string sub_folder_name = ExportState.SelectedPath.Substring(ExportState.SelectedPath.IndexOf(StringTable.Get(156)) + 1);
 
-                string folder_name1 = path.Substring(path.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1);
-                folder_name1 = folder_name1.Substring(0, folder_name1.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
-                PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name1 + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
+                string folder_name1 = path.Substring(path.LastIndexOf(StringTable.Get(159)) + 1);
+                folder_name1 = folder_name1.Substring(0, folder_name1.LastIndexOf(StringTable.Get(222)));
+                ExportState.CurrentFileName = folder_name1 + StringTable.Get(225);
                 System.IO.Directory.CreateDirectory(strfilepath + folder_name1);
 
                 // Only strfilepath is extended. export_folder still holds the dated root, and that
                 // root is what gets opened at the end.
-                strfilepath = strfilepath + folder_name1 + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                strfilepath = strfilepath + folder_name1 + StringTable.Get(159);
                 Aspose.Email.Storage.Pst.PersonalStorage pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(path);
                 Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection = pst.RootFolder.GetSubFolders();
 
-                if (!sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(234)) && !sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439)))
-                    if (!PstExport.ExportState.SanitizeNames) ExportMessageFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
-                    else if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportMessageFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
+                if (!sub_folder_name.Contains(StringTable.Get(234)) && !sub_folder_name.Contains(StringTable.Get(439)))
+                    if (!ExportState.SanitizeNames) ExportMessageFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
+                    else if (sub_folder_name.Contains(StringTable.Get(249))) ExportMessageFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
 
                 pst.Dispose();
             }
 
             // The saved total is copied from FolderItemCount only after every export call has
             // returned.
-            PstExport.ExportState.SavedCount = PstExport.ExportState.FolderItemCount;
+            ExportState.SavedCount = ExportState.FolderItemCount;
 
             // Both outcomes share the same caption; only the message text depends on IsCancelled.
-            if (PstExport.ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(274), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
-            else { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(313), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
+            if (ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(StringTable.Get(274), ExportState.AppTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
+            else { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
             // MessageBox.Show is modal, so this flag is set only after the user has dismissed the
             // result message.
-            PstExport.ExportState.c458b722b30aa6415e06183dfe9dfcc18 = true;
+            ExportState.IsCompleted = true;
 
             // The root is opened through the program named in the string table, and only if the
             // root exists.
-            if (System.IO.Directory.Exists(export_folder)) { System.Diagnostics.Process pro1 = System.Diagnostics.Process.Start(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(382), export_folder); }
+            if (System.IO.Directory.Exists(export_folder)) { System.Diagnostics.Process pro1 = System.Diagnostics.Process.Start(StringTable.Get(382), export_folder); }
         }
 
         /// <summary>
@@ -115,77 +115,77 @@ namespace PstExport
         public static void SplitPstByFolderForEach()
         {
             string strfilepath = null;
-            PstExport.ExportState.ProcessedCount = 0;
+            ExportState.ProcessedCount = 0;
 
-            string ed = PstExport.ExportState.ca85bc538582629263ec64d2163bbd283;
-            string ee = PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162);
+            string ed = ExportState.OutputRoot;
+            string ee = StringTable.Get(162);
 
-            if (!System.IO.Directory.Exists(ed + ee + System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181))))
+            if (!System.IO.Directory.Exists(ed + ee + System.DateTime.Now.ToString( StringTable.Get(181))))
             {
-                string[] pth1 = { PstExport.ExportState.ca85bc538582629263ec64d2163bbd283, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162), System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181)), PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), PstExport.ExportState.ce0236053169382a838b45b8d3f4a8564, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159) };
+                string[] pth1 = { ExportState.OutputRoot, StringTable.Get(162), System.DateTime.Now.ToString( StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159) };
                 System.IO.Directory.CreateDirectory(string.Concat(pth1));
             }
 
-            string[] pth4 = { PstExport.ExportState.ca85bc538582629263ec64d2163bbd283, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162), System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181)), PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), PstExport.ExportState.ce0236053169382a838b45b8d3f4a8564, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)}; strfilepath = string.Concat(pth4); string export_folder = strfilepath;
+            string[] pth4 = { ExportState.OutputRoot, StringTable.Get(162), System.DateTime.Now.ToString( StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159)}; strfilepath = string.Concat(pth4); string export_folder = strfilepath;
 
             // The store is declared outside both branches so that the single Dispose after them
             // covers either path.
             Aspose.Email.Storage.Pst.PersonalStorage pst = null;
 
-            if (!PstExport.ExportState.UseDateFilter)
+            if (!ExportState.UseDateFilter)
             {
-                foreach (string pth in PstExport.ExportState.DateFilters)
+                foreach (string pth in ExportState.DateFilters)
                 {
-                    if (PstExport.ExportState.IsCancelled) break;
-                    while (PstExport.ExportState.IsPaused) System.Windows.Forms.Application.DoEvents();
+                    if (ExportState.IsCancelled) break;
+                    while (ExportState.IsPaused) System.Windows.Forms.Application.DoEvents();
                     
                     // In this method the test is inverted: entries containing the separator are
                     // mailbox files, and the remaining entries are checked for the calendar
                     // marker.
-                    if (pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)))
+                    if (pth.Contains(StringTable.Get(159)))
                     {
-                        string folder_name = pth.Substring(pth.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
-                        PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
+                        string folder_name = pth.Substring(pth.LastIndexOf(StringTable.Get(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(StringTable.Get(222)));
+                        ExportState.CurrentFileName = folder_name + StringTable.Get(225);
                         // Each file entry's folder is made under the dated root, export_folder.
-                        System.IO.Directory.CreateDirectory(export_folder + folder_name); strfilepath = export_folder + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        System.IO.Directory.CreateDirectory(export_folder + folder_name); strfilepath = export_folder + folder_name + StringTable.Get(159);
                         pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pth);
                     }
-                    else if(pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439)))
+                    else if(pth.Contains(StringTable.Get(439)))
                     {
                         Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection = pst.RootFolder.GetSubFolders();
-                        if (!PstExport.ExportState.SanitizeNames) ExportCalendarFolders(folderInfoCollection, pth, strfilepath, pst);
-                        else if (pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportCalendarFolders(folderInfoCollection, pth, strfilepath, pst);
+                        if (!ExportState.SanitizeNames) ExportCalendarFolders(folderInfoCollection, pth, strfilepath, pst);
+                        else if (pth.Contains(StringTable.Get(249))) ExportCalendarFolders(folderInfoCollection, pth, strfilepath, pst);
                     }
                 }
             }
             else
             {
-                string path = PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.Substring(0, PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.IndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)));
-                string sub_folder_name = PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.Substring(PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.IndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)) + 1);
+                string path = ExportState.SelectedPath.Substring(0, ExportState.SelectedPath.IndexOf(StringTable.Get(156)));
+                string sub_folder_name = ExportState.SelectedPath.Substring(ExportState.SelectedPath.IndexOf(StringTable.Get(156)) + 1);
 
-                string folder_name1 = path.Substring(path.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1);
-                folder_name1 = folder_name1.Substring(0, folder_name1.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
-                PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name1 + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
+                string folder_name1 = path.Substring(path.LastIndexOf(StringTable.Get(159)) + 1);
+                folder_name1 = folder_name1.Substring(0, folder_name1.LastIndexOf(StringTable.Get(222)));
+                ExportState.CurrentFileName = folder_name1 + StringTable.Get(225);
                 System.IO.Directory.CreateDirectory(strfilepath + folder_name1);
 
-                strfilepath = strfilepath + folder_name1 + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                strfilepath = strfilepath + folder_name1 + StringTable.Get(159);
                 pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(path);
                 Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection = pst.RootFolder.GetSubFolders();
 
                 // In single-selection mode, a subfolder name without marker 439 exports nothing.
-                if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439)))
-                    if (!PstExport.ExportState.SanitizeNames) ExportCalendarFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
-                    else if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportCalendarFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
+                if (sub_folder_name.Contains(StringTable.Get(439)))
+                    if (!ExportState.SanitizeNames) ExportCalendarFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
+                    else if (sub_folder_name.Contains(StringTable.Get(249))) ExportCalendarFolders(folderInfoCollection, sub_folder_name, strfilepath, pst);
             }
             pst?.Dispose();
-            PstExport.ExportState.SavedCount = PstExport.ExportState.FolderItemCount;
+            ExportState.SavedCount = ExportState.FolderItemCount;
 
-            if (PstExport.ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(274), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
-            else { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(313), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
-            PstExport.ExportState.c458b722b30aa6415e06183dfe9dfcc18 = true;
+            if (ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(StringTable.Get(274), ExportState.AppTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
+            else { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
+            ExportState.IsCompleted = true;
 
-            if (System.IO.Directory.Exists(export_folder)) { System.Diagnostics.Process pro1 = System.Diagnostics.Process.Start(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(382), export_folder); }
+            if (System.IO.Directory.Exists(export_folder)) { System.Diagnostics.Process pro1 = System.Diagnostics.Process.Start(StringTable.Get(382), export_folder); }
         }
 
         /// <summary>
@@ -196,58 +196,58 @@ namespace PstExport
         public static void SplitPstFromOutputDirectory()
         {
             string strfilepath = null;
-            PstExport.ExportState.ProcessedCount = 0;
+            ExportState.ProcessedCount = 0;
 
-            string ec = PstExport.ExportState.ca85bc538582629263ec64d2163bbd283;
-            string ed = PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162);
+            string ec = ExportState.OutputRoot;
+            string ed = StringTable.Get(162);
 
-            if (!System.IO.Directory.Exists(ec + ed + System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181))))
+            if (!System.IO.Directory.Exists(ec + ed + System.DateTime.Now.ToString( StringTable.Get(181))))
             {
-                string[] pth1 = { PstExport.ExportState.ca85bc538582629263ec64d2163bbd283, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162), System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181)), PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), PstExport.ExportState.ce0236053169382a838b45b8d3f4a8564, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159) };
+                string[] pth1 = { ExportState.OutputRoot, StringTable.Get(162), System.DateTime.Now.ToString( StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159) };
                 System.IO.Directory.CreateDirectory(string.Concat(pth1));
             }
 
-            string[] pth4 = { PstExport.ExportState.ca85bc538582629263ec64d2163bbd283, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(162), System.DateTime.Now.ToString( PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(181)), PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159), PstExport.ExportState.ce0236053169382a838b45b8d3f4a8564, PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)}; strfilepath = string.Concat(pth4); string export_folder = strfilepath;
+            string[] pth4 = { ExportState.OutputRoot, StringTable.Get(162), System.DateTime.Now.ToString( StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159)}; strfilepath = string.Concat(pth4); string export_folder = strfilepath;
 
             // When the working folder exists, each file returned by GetFiles is deleted. GetFiles
             // lists only the top level, so subdirectories and their contents are left in place.
             // Either way OutputFolder then names the working folder.
-            if (System.IO.Directory.Exists(OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(407)))
+            if (System.IO.Directory.Exists(OutputFolder + StringTable.Get(407)))
             {
-                string[] filelist = System.IO.Directory.GetFiles(OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(422));
+                string[] filelist = System.IO.Directory.GetFiles(OutputFolder + StringTable.Get(422));
                 foreach (string files in filelist)
                     System.IO.File.Delete(files);
-                OutputFolder = OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(422);
+                OutputFolder = OutputFolder + StringTable.Get(422);
             }
-            else { System.IO.DirectoryInfo directory = System.IO.Directory.CreateDirectory(OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(407)); OutputFolder = OutputFolder + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(422); }
+            else { System.IO.DirectoryInfo directory = System.IO.Directory.CreateDirectory(OutputFolder + StringTable.Get(407)); OutputFolder = OutputFolder + StringTable.Get(422); }
 
-            if (!PstExport.ExportState.UseDateFilter)
+            if (!ExportState.UseDateFilter)
             {
                 Aspose.Email.Storage.Pst.PersonalStorage pst = null;
                 string sub_folder = null;
-                foreach (string pth in PstExport.ExportState.DateFilters)
+                foreach (string pth in ExportState.DateFilters)
                 {
-                    if (PstExport.ExportState.IsCancelled) break;
-                    while (PstExport.ExportState.IsPaused) System.Windows.Forms.Application.DoEvents();
+                    if (ExportState.IsCancelled) break;
+                    while (ExportState.IsPaused) System.Windows.Forms.Application.DoEvents();
                     
-                    if (!pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)))
+                    if (!pth.Contains(StringTable.Get(159)))
                     {
                         Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection = pst.RootFolder.GetSubFolders();
                         // The three ifs are nested, and the else binds to the innermost one. An
                         // entry must lack both markers 234 and 439, and when SanitizeNames is set
                         // it must also contain marker 249.
-                        if (!pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(234))) if (!pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439))) if (!PstExport.ExportState.SanitizeNames) ExportFoldersAsEml(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
-                            else if (pth.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportFoldersAsEml(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
+                        if (!pth.Contains(StringTable.Get(234))) if (!pth.Contains(StringTable.Get(439))) if (!ExportState.SanitizeNames) ExportFoldersAsEml(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
+                            else if (pth.Contains(StringTable.Get(249))) ExportFoldersAsEml(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
                     }
                     else
                     {
                         // As in the first method, the file name must contain marker 222, or
                         // Substring throws.
-                        string folder_name = pth.Substring(pth.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
-                        PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
+                        string folder_name = pth.Substring(pth.LastIndexOf(StringTable.Get(159)) + 1); folder_name = folder_name.Substring(0, folder_name.LastIndexOf(StringTable.Get(222)));
+                        ExportState.CurrentFileName = folder_name + StringTable.Get(225);
                         // Each file entry creates its own folder under the dated root and points
                         // sub_folder at it for the folder entries that follow.
-                        System.IO.Directory.CreateDirectory(strfilepath + folder_name); sub_folder = strfilepath + folder_name + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                        System.IO.Directory.CreateDirectory(strfilepath + folder_name); sub_folder = strfilepath + folder_name + StringTable.Get(159);
                         pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pth);
                     }
@@ -258,36 +258,36 @@ namespace PstExport
             {
                 // The selection must contain marker 156; everything after its first occurrence is
                 // treated as the subfolder name.
-                string path = PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.Substring(0, PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.IndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)));
-                string sub_folder_name = PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.Substring(PstExport.ExportState.c89d6f4325c7394e44ba02d19fe139b8a.IndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(156)) + 1);
+                string path = ExportState.SelectedPath.Substring(0, ExportState.SelectedPath.IndexOf(StringTable.Get(156)));
+                string sub_folder_name = ExportState.SelectedPath.Substring(ExportState.SelectedPath.IndexOf(StringTable.Get(156)) + 1);
 
-                string folder_name1 = path.Substring(path.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159)) + 1);
-                folder_name1 = folder_name1.Substring(0, folder_name1.LastIndexOf(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(222)));
-                PstExport.ExportState.cba2f7e2d481f7d0f8a66f7ff8a4bc297 = folder_name1 + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(225);
+                string folder_name1 = path.Substring(path.LastIndexOf(StringTable.Get(159)) + 1);
+                folder_name1 = folder_name1.Substring(0, folder_name1.LastIndexOf(StringTable.Get(222)));
+                ExportState.CurrentFileName = folder_name1 + StringTable.Get(225);
                 System.IO.Directory.CreateDirectory(strfilepath + folder_name1);
 
-                strfilepath = strfilepath + folder_name1 + PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(159);
+                strfilepath = strfilepath + folder_name1 + StringTable.Get(159);
                 Aspose.Email.Storage.Pst.PersonalStorage pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(path);
                 Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection = pst.RootFolder.GetSubFolders();
 
                 // The same nesting as the list branch applies: the else belongs to the
                 // SanitizeNames test.
-                if (!sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(234))) if (!sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(439))) if (!PstExport.ExportState.SanitizeNames) ExportFoldersAsEml(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
-                    else if (sub_folder_name.Contains(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(249))) ExportFoldersAsEml(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
+                if (!sub_folder_name.Contains(StringTable.Get(234))) if (!sub_folder_name.Contains(StringTable.Get(439))) if (!ExportState.SanitizeNames) ExportFoldersAsEml(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
+                    else if (sub_folder_name.Contains(StringTable.Get(249))) ExportFoldersAsEml(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
 
                 pst.Dispose();
             }
 
             // The saved count is taken after the store has been disposed, from the shared
             // FolderItemCount.
-            PstExport.ExportState.SavedCount = PstExport.ExportState.FolderItemCount;
+            ExportState.SavedCount = ExportState.FolderItemCount;
 
-            if (PstExport.ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(274), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
-            else { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(313), PstExport.ExportState.c78e0c7b8cbcbc1b80f679ada40e7e1e9, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
+            if (ExportState.IsCancelled) { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(StringTable.Get(274), ExportState.AppTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
+            else { System.Windows.Forms.DialogResult res1 = System.Windows.Forms.MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk); }
             // This flag is set only once the result message has been closed.
-            PstExport.ExportState.c458b722b30aa6415e06183dfe9dfcc18 = true;
+            ExportState.IsCompleted = true;
 
-            if (System.IO.Directory.Exists(export_folder)) { System.Diagnostics.Process pro1 = System.Diagnostics.Process.Start(PstExport.StringTable.cc32352ba153899780f9a540a9e4fc1d4(382), export_folder); }
+            if (System.IO.Directory.Exists(export_folder)) { System.Diagnostics.Process pro1 = System.Diagnostics.Process.Start(StringTable.Get(382), export_folder); }
         }
     }
 }

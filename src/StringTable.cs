@@ -14,7 +14,5 @@ namespace PstExport
         }
 
         public static string GetString(int index) => Get(index);
-
-        public static string cc32352ba153899780f9a540a9e4fc1d4(int index) => Get(index);
     }
 }
