@@ -64,9 +64,9 @@ namespace PstExport
                 ExportState.DateFilters.AddRange(entries.Skip(2));
                 using (PersonalStorage storage = PersonalStorage.FromFile(entries[0]))
                     if (method == "ExportFolders4")
-                        PstFolderExporter.ExportFolders4(storage.RootFolder.GetSubFolders(), entries[1], args[1], storage);
+                        PstFolderExporter.ExportContactsAsVCards(storage.RootFolder.GetSubFolders(), entries[1], args[1], storage);
                     else
-                        PstFolderExporter.ExportFolders(storage.RootFolder.GetSubFolders(), entries[1], args[1], storage, PstFolderExporter.OutputFolder);
+                        PstFolderExporter.ExportFoldersAsXps(storage.RootFolder.GetSubFolders(), entries[1], args[1], storage, PstFolderExporter.OutputFolder);
             }
             else
             {

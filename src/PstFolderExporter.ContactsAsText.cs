@@ -18,18 +18,7 @@ namespace PstExport
     {
         private const int UserLimit = 20;
 
-        public static void
-        ExportFolders3
-        (
-        FolderInfoCollection
-            folders,
-        string
-            selectedPath,
-        string
-            outputRoot,
-        PersonalStorage
-            pst
-        )
+        public static void ExportContactsAsText(FolderInfoCollection folders, string selectedPath, string outputRoot, PersonalStorage pst)
         {
             FolderInfo folderInfo;
             string folderPath;
@@ -181,7 +170,7 @@ namespace PstExport
                         }
                         else if (selectedPath.Contains(folderInfo.RetrieveFullPath().Replace(StringTable.Get(159), StringTable.Get(156))))
                             if (folderInfo.HasSubFolders)
-                                ExportFolders3(folderInfo.GetSubFolders(), selectedPath, outputRoot, pst);
+                                ExportContactsAsText(folderInfo.GetSubFolders(), selectedPath, outputRoot, pst);
                     }  //End For Each in FolderCollecton
             }
         }

@@ -10,7 +10,7 @@ namespace PstExport
     internal partial class PstFolderExporter
     {
 
-        public static void ExportFolders4(FolderInfoCollection folders, String folderPath, String outputPath, PersonalStorage storage) {
+        public static void ExportContactsAsVCards(FolderInfoCollection folders, String folderPath, String outputPath, PersonalStorage storage) {
 
             foreach (FolderInfo item in folders)
             {
@@ -144,7 +144,7 @@ namespace PstExport
                 if (folderPath.Contains(item.RetrieveFullPath().Replace(@"\", ""))) {
 
                     if (item.HasSubFolders) {
-                        ExportFolders4(item.GetSubFolders(), folderPath, outputPath, storage);
+                        ExportContactsAsVCards(item.GetSubFolders(), folderPath, outputPath, storage);
                     }
                 }
 

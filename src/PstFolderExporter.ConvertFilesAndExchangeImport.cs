@@ -207,7 +207,7 @@ namespace PstExport
         /// folderPath and descending only into its ancestors. Stops on cancel and waits while
         /// paused.
         /// </summary>
-        public static void ExportFolders(FolderInfoCollection folders, string folderPath, ExchangeFolderInfo parentFolder, PersonalStorage storage, string outputFolder)
+        public static void ImportFoldersToExchange(FolderInfoCollection folders, string folderPath, ExchangeFolderInfo parentFolder, PersonalStorage storage, string outputFolder)
         {
             for (int folderIndex = 0; folderIndex < folders.Count; folderIndex++)
             {
@@ -353,7 +353,7 @@ namespace PstExport
                 else if (folderPath.Contains(folders[folderIndex].RetrieveFullPath().Replace(StringTable.GetString(159), StringTable.GetString(156))))
                 {
                     if (folders[folderIndex].HasSubFolders)
-                        ExportFolders(folders[folderIndex].GetSubFolders(), folderPath, parentFolder, storage, outputFolder);
+                        ImportFoldersToExchange(folders[folderIndex].GetSubFolders(), folderPath, parentFolder, storage, outputFolder);
                 }
             }
         }

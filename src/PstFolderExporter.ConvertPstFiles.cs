@@ -140,7 +140,7 @@ namespace PstExport
             // are left in place, and the error is ignored.
             if (Directory.Exists(OutputFolder + @"\temp"))
             {
-                // OutputFolder now points at the temp folder that ExportFolders3 receives.
+                // OutputFolder now points at the temp folder that ExportFoldersAsPdf receives.
                 OutputFolder = OutputFolder + @"\temp\";
                 foreach (string file in Directory.GetFiles(OutputFolder))
                     try { System.IO.File.Delete(file); }
@@ -171,11 +171,11 @@ namespace PstExport
                         // objCreatePS here is the store opened by the latest file entry.
                         Aspose.Email.Storage.Pst.FolderInfoCollection objCreateSubFo = objCreatePS.RootFolder.GetSubFolders();
                         if (!ExportState.SanitizeNames)
-                            ExportFolders3(objCreateSubFo, path, objCreateFolderPath, objCreatePS, OutputFolder);
+                            ExportFoldersAsPdf(objCreateSubFo, path, objCreateFolderPath, objCreatePS, OutputFolder);
                         else
                         {
                             if (path.Contains(@"Inbox"))
-                                ExportFolders3(objCreateSubFo, path, objCreateFolderPath, objCreatePS, OutputFolder);
+                                ExportFoldersAsPdf(objCreateSubFo, path, objCreateFolderPath, objCreatePS, OutputFolder);
                         }
                     }
                     /* If File Path Is Selected */
@@ -209,11 +209,11 @@ namespace PstExport
                 PersonalStorage objCreatePS = PersonalStorage.FromFile(strFolderPath);
                 Aspose.Email.Storage.Pst.FolderInfoCollection objCreateSubFo = objCreatePS.RootFolder.GetSubFolders();
                 if (!ExportState.SanitizeNames)
-                    ExportFolders3(objCreateSubFo, strPath, destDir, objCreatePS, OutputFolder);
+                    ExportFoldersAsPdf(objCreateSubFo, strPath, destDir, objCreatePS, OutputFolder);
                 else
                 {
                     if (strPath.Contains(@"Inbox"))
-                        ExportFolders3(objCreateSubFo, strPath, destDir, objCreatePS, OutputFolder);
+                        ExportFoldersAsPdf(objCreateSubFo, strPath, destDir, objCreatePS, OutputFolder);
                 }
                 objCreatePS.Dispose();
             }

@@ -64,11 +64,11 @@ namespace PstExport
                         // 249 marker are exported. Otherwise every remaining path is.
                         if (!(ExportState.SanitizeNames))
                         {
-                            ExportFolders5(subFolders, ExportState.DateFilters[i], targetFolder, storage);
+                            ExportFoldersAsEml(subFolders, ExportState.DateFilters[i], targetFolder, storage);
                         }
                         else if (ExportState.DateFilters[i].Contains(StringTable.Get(249)))
                         {
-                            ExportFolders5(subFolders, ExportState.DateFilters[i], targetFolder, storage);
+                            ExportFoldersAsEml(subFolders, ExportState.DateFilters[i], targetFolder, storage);
                         }
 
                     }
@@ -115,13 +115,13 @@ namespace PstExport
                 {
                     if (!(ExportState.SanitizeNames))
                     {
-                        ExportFolders5(rootSubFolders, folderPath, exportFolder, selectedStorage);
+                        ExportFoldersAsEml(rootSubFolders, folderPath, exportFolder, selectedStorage);
                     }
                     else
                     {
                         if (folderPath.Contains(StringTable.Get(249)))
                         {
-                            ExportFolders5(rootSubFolders, folderPath, exportFolder, selectedStorage);
+                            ExportFoldersAsEml(rootSubFolders, folderPath, exportFolder, selectedStorage);
                         }
                     }
                 }
@@ -158,7 +158,7 @@ namespace PstExport
 
         /// <summary>
         /// This follows the same steps as ExportPstFolders, but each folder is handed to
-        /// ExportFolders2 instead of ExportFolders5.
+        /// ExportMailboxFoldersAsEml instead of ExportFoldersAsEml.
         /// </summary>
         public static void ExportPstFoldersShowingDialog()
         {
@@ -199,10 +199,10 @@ namespace PstExport
                         }
                         if (!(ExportState.SanitizeNames))
                         {
-                            ExportFolders2(subFolders, ExportState.DateFilters[i], targetFolder, storage);
+                            ExportMailboxFoldersAsEml(subFolders, ExportState.DateFilters[i], targetFolder, storage);
                         }
                         else if(ExportState.DateFilters[i].Contains(StringTable.Get(249))){
-                            ExportFolders2(subFolders, ExportState.DateFilters[i], targetFolder, storage);
+                            ExportMailboxFoldersAsEml(subFolders, ExportState.DateFilters[i], targetFolder, storage);
                         }
                     }
                     else
@@ -240,13 +240,13 @@ namespace PstExport
                     {
                         if (!(ExportState.SanitizeNames))
                         {
-                            ExportFolders2(rootSubFolders, folderPath, exportFolder, selectedStorage);
+                            ExportMailboxFoldersAsEml(rootSubFolders, folderPath, exportFolder, selectedStorage);
                         }
                         else
                         {
                             if (folderPath.Contains(StringTable.Get(249)))
                             {
-                                ExportFolders2(rootSubFolders, folderPath, exportFolder, selectedStorage);
+                                ExportMailboxFoldersAsEml(rootSubFolders, folderPath, exportFolder, selectedStorage);
                             }
                         }
                     }

@@ -15,10 +15,7 @@ namespace PstExport {
       }
       return value;
     }
-    public static void ExportFolderTree(Aspose.Email.Storage.Pst.FolderInfoCollection
-    folders, string selectedPath, string
-    targetRoot, Aspose.Email.Storage.Pst.PersonalStorage
-    storage, string outputFolder) {
+    public static void ExportFoldersAsDoc(Aspose.Email.Storage.Pst.FolderInfoCollection folders, string selectedPath, string targetRoot, Aspose.Email.Storage.Pst.PersonalStorage storage, string outputFolder) {
       string[] dateParts;
       foreach(Aspose.Email.Storage.Pst.FolderInfo folder in folders) {
         if(ExportState.IsCancelled)break;
@@ -247,7 +244,7 @@ namespace PstExport {
         // Recurses only into folders whose escaped path appears inside selectedPath, so the walk
         // follows the branch leading to the selected folder.
         if(selectedPath.Contains(folder.RetrieveFullPath().Replace
-        ("\\", "\\\\")))if(folder.HasSubFolders)ExportFolderTree(folder.
+        ("\\", "\\\\")))if(folder.HasSubFolders)ExportFoldersAsDoc(folder.
         GetSubFolders(), selectedPath, targetRoot
         , storage, outputFolder);
       }

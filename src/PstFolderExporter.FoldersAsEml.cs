@@ -13,7 +13,7 @@ namespace PstExport {
         /// Walks the folder tree and exports only the folder whose path equals selectedPath. Other
         /// folders are searched only when they lie on the way to it.
         /// </summary>
-        public static void ExportFolders5(FolderInfoCollection folders, string selectedPath, string outputPath, PersonalStorage storage) {
+        public static void ExportFoldersAsEml(FolderInfoCollection folders, string selectedPath, string outputPath, PersonalStorage storage) {
             foreach (FolderInfo folder in folders)
             {
                 if (ExportState.IsCancelled)
@@ -208,7 +208,7 @@ namespace PstExport {
                 {
                     if (folder.HasSubFolders)
                     {
-                        ExportFolders5(folder.GetSubFolders(), selectedPath, outputPath, storage);
+                        ExportFoldersAsEml(folder.GetSubFolders(), selectedPath, outputPath, storage);
                     }
                 }
             }

@@ -11,7 +11,7 @@ internal partial class PstFolderExporter
     /// Walks the folder tree and exports only the folder whose path equals selectedPath. It
     /// recurses only into folders that lie on the way to that path.
     /// </summary>
-    public static void ExportFolders(FolderInfoCollection folders, string selectedPath, string outputPath, PersonalStorage storage)
+    public static void ExportFoldersAsMsg(FolderInfoCollection folders, string selectedPath, string outputPath, PersonalStorage storage)
     {
         string[] array = default(string[]);
         foreach (FolderInfo folderInfo in folders)
@@ -199,7 +199,7 @@ internal partial class PstFolderExporter
             {
                 // This is a substring test, so any folder whose path appears inside selectedPath
                 // is descended into.
-                ExportFolders(folderInfo.GetSubFolders(), selectedPath, outputPath, storage);
+                ExportFoldersAsMsg(folderInfo.GetSubFolders(), selectedPath, outputPath, storage);
             }
         }
     }

@@ -12,11 +12,7 @@ namespace PstExport
 {
     partial class PstFolderExporter
     {
-        public static void ExportFolders3(FolderInfoCollection folders, // folder
-            string selectedPath, // filtered folder
-            string outputPath, // out
-            PersonalStorage pst, // pst
-            string tempFolder) // dir
+        public static void ExportFoldersAsPdf(FolderInfoCollection folders, string selectedPath, string outputPath, PersonalStorage pst, string tempFolder)
         {
             foreach (FolderInfo folder in folders)
             {
@@ -278,7 +274,7 @@ namespace PstExport
 
                 if (selectedPath.Contains(folder.RetrieveFullPath().Replace("/", "\\")))
                     if (folder.HasSubFolders)
-                        ExportFolders3(folder.GetSubFolders(), selectedPath, outputPath, pst, tempFolder);
+                        ExportFoldersAsPdf(folder.GetSubFolders(), selectedPath, outputPath, pst, tempFolder);
             }
         }
         private static Boolean IsWithinDateRange(MapiMessage message) // minmax

@@ -14,7 +14,7 @@ namespace PstExport
         /// Branches are pruned by the Contains test at the end, and recursion stops once the match
         /// is exported.
         /// </summary>
-        public static void ExportFolders2(Aspose.Email.Storage.Pst.FolderInfoCollection folders, string selectedPath, string outputRoot, Aspose.Email.Storage.Pst.PersonalStorage storage, string tempFolder)
+        public static void ExportFoldersAsPdfThroughWord(Aspose.Email.Storage.Pst.FolderInfoCollection folders, string selectedPath, string outputRoot, Aspose.Email.Storage.Pst.PersonalStorage storage, string tempFolder)
         {
             foreach (Aspose.Email.Storage.Pst.FolderInfo folder in folders)
             {
@@ -281,7 +281,7 @@ namespace PstExport
                     continue;
                 }
                 // Descends only into folders whose path appears within selectedPath.
-                if (selectedPath.Contains(folder.RetrieveFullPath().Replace(@"\", @"/")) && folder.HasSubFolders) ExportFolders2(folder.GetSubFolders(), selectedPath, outputRoot, storage, tempFolder);
+                if (selectedPath.Contains(folder.RetrieveFullPath().Replace(@"\", @"/")) && folder.HasSubFolders) ExportFoldersAsPdfThroughWord(folder.GetSubFolders(), selectedPath, outputRoot, storage, tempFolder);
             }
         }
     }

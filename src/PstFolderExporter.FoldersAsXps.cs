@@ -15,7 +15,7 @@ namespace PstExport
         /// outputRoot and relativePath are joined without adding a separator, so outputRoot must
         /// already end in one if one is needed.
         /// </summary>
-        public static void ExportFolders(FolderInfoCollection folders, string selectedPath, string outputRoot, PersonalStorage storage, string outputFolder)
+        public static void ExportFoldersAsXps(FolderInfoCollection folders, string selectedPath, string outputRoot, PersonalStorage storage, string outputFolder)
         {
             string[] dateParts;
             Microsoft.Office.Interop.Word.InlineShape shape;
@@ -372,7 +372,7 @@ namespace PstExport
                 // target.
                 if (selectedPath.Contains(folder.RetrieveFullPath().Replace(StringTable.GetString(159), StringTable.GetString(156))))
                     if (folder.HasSubFolders)
-                        ExportFolders(folder.GetSubFolders(), selectedPath, outputRoot, storage, outputFolder);
+                        ExportFoldersAsXps(folder.GetSubFolders(), selectedPath, outputRoot, storage, outputFolder);
             }
         }
     }

@@ -167,7 +167,7 @@ namespace PstExport
                     db.GrantAccess(StringTable.GetString(929), ACLLEVEL.ACLLEVEL_READER);
 
                     // The new database is reopened by its path, and that handle is the one passed
-                    // on to ExportFolders.
+                    // on to ImportFoldersToNotes.
                     db = dir.OpenDatabase(c_path_temp + dt_filter + StringTable.GetString(903), true);
 
                 }
@@ -205,12 +205,12 @@ namespace PstExport
                                 if (!ExportState.SanitizeNames)
                                 {
 
-                                    ExportFolders(
+                                    ImportFoldersToNotes(
                                         folders, s, c_path_temp, ps, session, db, OutputFolder, db2, dt_filter);
 
                                 }
                                 else if (s.Contains(StringTable.GetString(249)))
-                                    ExportFolders(
+                                    ImportFoldersToNotes(
                                         folders, s, c_path_temp, ps, session, db, OutputFolder, db2, dt_filter);
 
                             }
@@ -297,10 +297,10 @@ namespace PstExport
                     if (!FolderExtr.Contains(StringTable.GetString(439)))
                     {
                         if (!ExportState.SanitizeNames)
-                            ExportFolders(
+                            ImportFoldersToNotes(
                                 fc1, FolderExtr, c_path_temp, mapi1, session, db, OutputFolder, db2, nsf);
                         else if (FolderExtr.Contains(StringTable.GetString(249)))
-                            ExportFolders(
+                            ImportFoldersToNotes(
                                 fc1, FolderExtr, c_path_temp, mapi1, session, db, OutputFolder, db2, nsf);
 
                     }
@@ -377,12 +377,12 @@ namespace PstExport
                                 if (!ExportState.SanitizeNames)
                                 {
 
-                                    ExportFolders(folders, s, info1, ps,
+                                    ImportFoldersToExchange(folders, s, info1, ps,
                                         OutputFolder);
 
                                 }
                                 else if (s.Contains(StringTable.GetString(249)))
-                                    ExportFolders(folders, s, info1, ps,
+                                    ImportFoldersToExchange(folders, s, info1, ps,
                                         OutputFolder);
                         }
 
@@ -454,9 +454,9 @@ namespace PstExport
                 {
                     if (info2.DisplayName == Mailbox)
                         if (!ExportState.SanitizeNames)
-                            ExportFolders(fc1, FolderExtr, info2, mapi1, OutputFolder);
+                            ImportFoldersToExchange(fc1, FolderExtr, info2, mapi1, OutputFolder);
                         else if (FolderExtr.Contains(StringTable.GetString(249)))
-                            ExportFolders(fc1, FolderExtr, info2, mapi1,
+                            ImportFoldersToExchange(fc1, FolderExtr, info2, mapi1,
                                 OutputFolder);
 
                 }

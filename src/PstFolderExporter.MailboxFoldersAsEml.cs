@@ -14,7 +14,7 @@ namespace PstExport
         /// exports its messages; it descends only into branches whose path occurs inside
         /// folderPath.
         /// </summary>
-        public static void ExportFolders2(FolderInfoCollection folderInfos, string folderPath, string exportPath, PersonalStorage pstFile)
+        public static void ExportMailboxFoldersAsEml(FolderInfoCollection folderInfos, string folderPath, string exportPath, PersonalStorage pstFile)
         {
             foreach (FolderInfo info in folderInfos)
             {
@@ -214,7 +214,7 @@ namespace PstExport
                 }
                 if (folderPath.Contains(info.RetrieveFullPath().Replace(@"\", @"\")) && info.HasSubFolders)
                 {
-                    ExportFolders2(info.GetSubFolders(), folderPath, exportPath, pstFile);
+                    ExportMailboxFoldersAsEml(info.GetSubFolders(), folderPath, exportPath, pstFile);
                 }
             }
         }

@@ -10,7 +10,7 @@ namespace PstExport
 {
     internal partial class PstFolderExporter
     {
-        public static void ExportFoldersAsEml(FolderInfoCollection folders, string selectedPath, string destinationRoot, PersonalStorage storage, string outputFolder)
+        public static void ExportFoldersAsMbox(FolderInfoCollection folders, string selectedPath, string destinationRoot, PersonalStorage storage, string outputFolder)
         {
             foreach (FolderInfo folder in folders)
             {
@@ -150,7 +150,7 @@ namespace PstExport
                 }
                 if (selectedPath.Contains(folder.RetrieveFullPath().Replace("\\", "/")))
                     if (folder.HasSubFolders)
-                        ExportFoldersAsEml(folder.GetSubFolders(), selectedPath, destinationRoot, storage, outputFolder);
+                        ExportFoldersAsMbox(folder.GetSubFolders(), selectedPath, destinationRoot, storage, outputFolder);
 
 
             }

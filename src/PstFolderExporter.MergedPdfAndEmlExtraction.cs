@@ -314,7 +314,7 @@ namespace PstExport
         }
 
         /// <summary>
-        /// Same flow as ExportPstFolders2, but exports through ExportFolders.
+        /// Same flow as ExportPstFolders2, but exports through ExportFoldersAsMsg.
         /// </summary>
         public static void ExportPstFoldersAndNotify()
         {
@@ -361,11 +361,11 @@ namespace PstExport
                             if (!folderName.Contains("Recoverable Items"))
                                 if (!folderName.Contains("Public Folders"))
                                     if (!ExportState.SanitizeNames)
-                                        ExportFolders(subfolder, folderName, myselet_pst, pst);
+                                        ExportFoldersAsMsg(subfolder, folderName, myselet_pst, pst);
                                     else
                                     {
                                         if (folderName.Contains("Inbox"))
-                                            ExportFolders(subfolder, folderName, myselet_pst, pst);
+                                            ExportFoldersAsMsg(subfolder, folderName, myselet_pst, pst);
                                     }
 
                         
@@ -404,11 +404,11 @@ namespace PstExport
                 if (!folder.Contains("Recoverable Items"))
                     if (!folder.Contains("Public Folders"))
                         if (!ExportState.SanitizeNames)
-                            ExportFolders(allsubfolders, folder, SOTEMBASEPATH, pst);
+                            ExportFoldersAsMsg(allsubfolders, folder, SOTEMBASEPATH, pst);
                         else
                         {
                             if (folder.Contains("Inbox"))
-                                ExportFolders(allsubfolders, folder, SOTEMBASEPATH, pst);
+                                ExportFoldersAsMsg(allsubfolders, folder, SOTEMBASEPATH, pst);
                         }
                         
                     

@@ -18,7 +18,7 @@ namespace PstExport
 {
     internal partial class PstFolderExporter
     {
-        public static void ExportFolders(FolderInfoCollection folders, string selectedPath, string databaseDirectory, PersonalStorage pst, NotesSession session, NotesDatabase database, string outputFolder, NotesDatabase templateDatabase, string databaseName)
+        public static void ImportFoldersToNotes(FolderInfoCollection folders, string selectedPath, string databaseDirectory, PersonalStorage pst, NotesSession session, NotesDatabase database, string outputFolder, NotesDatabase templateDatabase, string databaseName)
         {
             foreach (FolderInfo folder in folders)
             {
@@ -196,7 +196,7 @@ namespace PstExport
 
                 else if (selectedPath.Contains(folder.RetrieveFullPath().Replace("\\", "/")))
 
-                    if (folder.HasSubFolders) { ExportFolders(folder.GetSubFolders(), selectedPath, databaseDirectory, pst, session, database, outputFolder, templateDatabase, databaseName); }
+                    if (folder.HasSubFolders) { ImportFoldersToNotes(folder.GetSubFolders(), selectedPath, databaseDirectory, pst, session, database, outputFolder, templateDatabase, databaseName); }
 
 
             }//end recurrence loop

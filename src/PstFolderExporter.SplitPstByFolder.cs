@@ -190,7 +190,7 @@ namespace PstExport
 
         /// <summary>
         /// EML counterpart of SplitPstByFolder. Before exporting, it empties or creates a working
-        /// folder under OutputFolder, and every ExportFoldersAsEml call receives OutputFolder as
+        /// folder under OutputFolder, and every ExportFoldersAsMbox call receives OutputFolder as
         /// its last argument.
         /// </summary>
         public static void SplitPstFromOutputDirectory()
@@ -236,8 +236,8 @@ namespace PstExport
                         // The three ifs are nested, and the else binds to the innermost one. An
                         // entry must lack both markers 234 and 439, and when SanitizeNames is set
                         // it must also contain marker 249.
-                        if (!pth.Contains(StringTable.Get(234))) if (!pth.Contains(StringTable.Get(439))) if (!ExportState.SanitizeNames) ExportFoldersAsEml(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
-                            else if (pth.Contains(StringTable.Get(249))) ExportFoldersAsEml(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
+                        if (!pth.Contains(StringTable.Get(234))) if (!pth.Contains(StringTable.Get(439))) if (!ExportState.SanitizeNames) ExportFoldersAsMbox(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
+                            else if (pth.Contains(StringTable.Get(249))) ExportFoldersAsMbox(folderInfoCollection, pth, sub_folder, pst, OutputFolder);
                     }
                     else
                     {
@@ -272,8 +272,8 @@ namespace PstExport
 
                 // The same nesting as the list branch applies: the else belongs to the
                 // SanitizeNames test.
-                if (!sub_folder_name.Contains(StringTable.Get(234))) if (!sub_folder_name.Contains(StringTable.Get(439))) if (!ExportState.SanitizeNames) ExportFoldersAsEml(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
-                    else if (sub_folder_name.Contains(StringTable.Get(249))) ExportFoldersAsEml(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
+                if (!sub_folder_name.Contains(StringTable.Get(234))) if (!sub_folder_name.Contains(StringTable.Get(439))) if (!ExportState.SanitizeNames) ExportFoldersAsMbox(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
+                    else if (sub_folder_name.Contains(StringTable.Get(249))) ExportFoldersAsMbox(folderInfoCollection, sub_folder_name, strfilepath, pst, OutputFolder);
 
                 pst.Dispose();
             }

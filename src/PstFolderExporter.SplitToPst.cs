@@ -191,7 +191,7 @@ namespace PstExport
         }
 
         /// <summary>
-        /// Exports the listed folders through ExportFolders2 into a per-source directory under the
+        /// Exports the listed folders through ExportFoldersAsPdfThroughWord into a per-source directory under the
         /// dated export directory, then reports the outcome and opens that directory.
         /// </summary>
         public static void SplitToDirectories()
@@ -245,8 +245,8 @@ namespace PstExport
                         // are never exported.
                         if (!sourceFile.Contains(StringTable.Get(234)))
                             if (!sourceFile.Contains(StringTable.Get(439)))
-                                if (!ExportState.SanitizeNames) ExportFolders2(subFolders, sourceFile, sourceName, sourcePst, OutputFolder);
-                                else if (sourceFile.Contains(StringTable.Get(249))) ExportFolders2(subFolders, sourceFile, sourceName, sourcePst, OutputFolder);
+                                if (!ExportState.SanitizeNames) ExportFoldersAsPdfThroughWord(subFolders, sourceFile, sourceName, sourcePst, OutputFolder);
+                                else if (sourceFile.Contains(StringTable.Get(249))) ExportFoldersAsPdfThroughWord(subFolders, sourceFile, sourceName, sourcePst, OutputFolder);
                     }
                     else
                     {
@@ -282,8 +282,8 @@ namespace PstExport
                 FolderInfoCollection subFolders = sourcePst.RootFolder.GetSubFolders();
                 if (!folderPath.Contains(StringTable.Get(234)))
                     if (!folderPath.Contains(StringTable.Get(439)))
-                        if (!ExportState.SanitizeNames) ExportFolders2(subFolders, folderPath, Temp_SplittingOutEmailFromSplittingPstDirectory, sourcePst, OutputFolder);
-                        else if (folderPath.Contains(StringTable.Get(249))) ExportFolders2(subFolders, folderPath, Temp_SplittingOutEmailFromSplittingPstDirectory, sourcePst, OutputFolder);
+                        if (!ExportState.SanitizeNames) ExportFoldersAsPdfThroughWord(subFolders, folderPath, Temp_SplittingOutEmailFromSplittingPstDirectory, sourcePst, OutputFolder);
+                        else if (folderPath.Contains(StringTable.Get(249))) ExportFoldersAsPdfThroughWord(subFolders, folderPath, Temp_SplittingOutEmailFromSplittingPstDirectory, sourcePst, OutputFolder);
                 sourcePst.Dispose();
             }
             ExportState.SavedCount = ExportState.FolderItemCount;

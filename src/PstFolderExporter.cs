@@ -197,11 +197,11 @@ namespace PstExport
                         // With SanitizeNames set, an entry is also required to contain
                         // StringTable.Get(249).
                         if (!ExportState.SanitizeNames)
-                            ExportFolders3(subFolders, entry, storageFolder, storage);
+                            ExportContactsAsText(subFolders, entry, storageFolder, storage);
                         else
                         {
                             if (entry.Contains(StringTable.Get(249)))
-                                ExportFolders3(subFolders, entry, storageFolder, storage);
+                                ExportContactsAsText(subFolders, entry, storageFolder, storage);
                         }
                     }
                 }
@@ -224,11 +224,11 @@ namespace PstExport
                 FolderInfoCollection subFolders = storage.RootFolder.GetSubFolders();
                 if (folderPath.Contains(StringTable.Get(234)))
                     if (!ExportState.SanitizeNames)
-                        ExportFolders3(subFolders, folderPath, outputPath, storage);
+                        ExportContactsAsText(subFolders, folderPath, outputPath, storage);
                     else
                     {
                         if (folderPath.Contains(StringTable.Get(249)))
-                            ExportFolders3(subFolders, folderPath, outputPath, storage);
+                            ExportContactsAsText(subFolders, folderPath, outputPath, storage);
                     }
             }
 
@@ -254,7 +254,7 @@ namespace PstExport
         }
 
         /// <summary>
-        /// Same flow as ExtractPstFiles, except that folders are exported through ExportFolderTree
+        /// Same flow as ExtractPstFiles, except that folders are exported through ExportFoldersAsDoc
         /// using a cleared temp working folder.
         /// </summary>
         public static void ExtractPstFilesFromTemp()
@@ -313,11 +313,11 @@ namespace PstExport
                         if (!entry.Contains(StringTable.Get(234)))
                             if (!entry.Contains(StringTable.Get(439)))
                                 if (!ExportState.SanitizeNames)
-                                    ExportFolderTree(subFolders, entry, storageFolder, storage, OutputFolder);
+                                    ExportFoldersAsDoc(subFolders, entry, storageFolder, storage, OutputFolder);
                                 else
                                 {
                                     if (entry.Contains(StringTable.Get(249)))
-                                        ExportFolderTree(subFolders, entry, storageFolder, storage, OutputFolder);
+                                        ExportFoldersAsDoc(subFolders, entry, storageFolder, storage, OutputFolder);
                                 }
                     }
                     else
@@ -354,11 +354,11 @@ namespace PstExport
                 if (!folderPath.Contains(StringTable.Get(234)))
                     if (!folderPath.Contains(StringTable.Get(439)))
                         if (!ExportState.SanitizeNames)
-                            ExportFolderTree(subFolders, folderPath, outputPath, storage, OutputFolder);
+                            ExportFoldersAsDoc(subFolders, folderPath, outputPath, storage, OutputFolder);
                         else
                         {
                             if (folderPath.Contains(StringTable.Get(249)))
-                                ExportFolderTree(subFolders, folderPath, outputPath, storage, OutputFolder);
+                                ExportFoldersAsDoc(subFolders, folderPath, outputPath, storage, OutputFolder);
                         }
                 storage.Dispose();
             }
