@@ -117,27 +117,25 @@ namespace PstExport
         /// </summary>
         public static void CreateTarGz(string archivePath, string sourcePath)
         {
-            FileStream OutStream = null;
-
-            using (OutStream = File.Create(archivePath))
+            using (FileStream output = File.Create(archivePath))
             {
-                GZipOutputStream Stream = new GZipOutputStream(OutStream);
+                GZipOutputStream gzipStream = new GZipOutputStream(output);
                 try
                 {
-                    using (TarArchive TarWriteArchive = TarArchive.CreateOutputTarArchive(Stream))
+                    using (TarArchive archive = TarArchive.CreateOutputTarArchive(gzipStream))
                     {
                         // Entry names are taken relative to the source's parent folder.
-                        TarWriteArchive.RootPath = Path.GetDirectoryName(sourcePath);
+                        archive.RootPath = Path.GetDirectoryName(sourcePath);
 
-                        TarEntry CashE_Entry = TarEntry.CreateEntryFromFile(sourcePath);
-                        CashE_Entry.Name = Path.GetFileName(sourcePath);
-                        TarWriteArchive.WriteEntry(CashE_Entry, true);
+                        TarEntry entry = TarEntry.CreateEntryFromFile(sourcePath);
+                        entry.Name = Path.GetFileName(sourcePath);
+                        archive.WriteEntry(entry, true);
                     }
                 }
                 finally
                 {
-                    if (Stream != null)
-                        Stream.Dispose();
+                    if (gzipStream != null)
+                        gzipStream.Dispose();
                 }
             }
         }
@@ -162,9 +160,8 @@ namespace PstExport
             // opens a storage, and the following folder entries use it. A folder entry before any
             // storage path hits a null storage.
             if (!ExportState.UseDateFilter)
-                foreach (string item in ExportState.DateFilters)
+                foreach (string entry in ExportState.DateFilters)
                 {
-                    string entry = item;
                     if (ExportState.IsCancelled)
                         break;
 
@@ -184,7 +181,7 @@ namespace PstExport
 
                         // CreateDirectory also creates any missing parent, including the dated
                         // format folder.
-                        DirectoryInfo createdFolder = Directory.CreateDirectory(outputPath + pstName);
+                        Directory.CreateDirectory(outputPath + pstName);
 
                         storageFolder = outputPath + pstName + StringTable.Get(159);
 
@@ -215,7 +212,7 @@ namespace PstExport
                 string pstName = pstPath.Substring(pstPath.LastIndexOf(StringTable.Get(159)) + 1);
                 pstName = pstName.Substring(0, pstName.LastIndexOf(StringTable.Get(222)));
                 ExportState.CurrentFileName = pstName + StringTable.Get(225);
-                DirectoryInfo createdFolder = Directory.CreateDirectory(outputPath + pstName);
+                Directory.CreateDirectory(outputPath + pstName);
 
                 outputPath = outputPath + pstName + StringTable.Get(159);
 
@@ -240,11 +237,11 @@ namespace PstExport
             {
                 // MessageBox is modal, so IsCompleted is set and the folder is opened only after
                 // the user dismisses it.
-                DialogResult cancelResult = MessageBox.Show(StringTable.Get(274), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show(StringTable.Get(274), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             else
             {
-                DialogResult result = MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
 
             ExportState.IsCompleted = true;
@@ -293,9 +290,8 @@ namespace PstExport
                 PersonalStorage storage = null;
                 string storageFolder = null;
 
-                foreach (string item in ExportState.DateFilters)
+                foreach (string entry in ExportState.DateFilters)
                 {
-                    string entry = item;
                     if (ExportState.IsCancelled)
                         break;
 
@@ -327,7 +323,7 @@ namespace PstExport
                         pstName = pstName.Substring(0, pstName.LastIndexOf(StringTable.Get(222)));
                         ExportState.CurrentFileName = pstName + StringTable.Get(225);
 
-                        DirectoryInfo createdFolder = Directory.CreateDirectory(outputPath + pstName);
+                        Directory.CreateDirectory(outputPath + pstName);
 
                         storageFolder = outputPath + pstName + StringTable.Get(159);
                         storage?.Dispose();
@@ -369,13 +365,13 @@ namespace PstExport
                 MessageBox.Show(StringTable.Get(274), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             else
             {
-                DialogResult result = MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show(StringTable.Get(313), ExportState.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
 
             ExportState.IsCompleted = true;
             if (Directory.Exists(resultFolder))
             {
-                Process process = Process.Start(StringTable.Get(382), resultFolder);
+                Process.Start(StringTable.Get(382), resultFolder);
             }
         }
     }
