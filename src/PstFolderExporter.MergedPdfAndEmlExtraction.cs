@@ -20,8 +20,6 @@ namespace PstExport
             {
 
 
-                string fileName = folderPath.Substring(folderPath.LastIndexOf(@"\") + 1);
-
                 // File.Copy does not overwrite, so a temp file left from an earlier run makes this
                 // throw, and the catch then ends the method with nothing rebuilt.
                 if (File.Exists(folderPath + "\\" + documentName + ".pdf"))
@@ -186,24 +184,24 @@ namespace PstExport
 
         public static void ExportPstFolders2()
         {
-            string SOTEMBASEPATH = null;
+            string exportFolder = null;
             ExportState.ProcessedCount = 0;
 
             string baseFolder = ExportState.DestinationPath;
             string FolderName = "\\Extracted Data_EML_";
             // CreateDirectory builds missing parents. When the dated folder already exists this is
-            // skipped, and the per-year CreateDirectory calls below create the rest.
+            // skipped, and the per-store CreateDirectory calls below create the rest.
             if (!Directory.Exists(baseFolder + FolderName + DateTime.Now.ToString("dd-MM-yyyy")))
             {
-                DirectoryInfo di = Directory.CreateDirectory(ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\");
+                Directory.CreateDirectory(ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\");
             }
-            SOTEMBASEPATH = ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\";
-            string RESTOREPATH = SOTEMBASEPATH;
+            exportFolder = ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\";
+            string rootExportFolder = exportFolder;
 
             if (!ExportState.UseDateFilter)
             {
                 Aspose.Email.Storage.Pst.PersonalStorage pst = null;
-                string myselet_pst = null;
+                string storeFolder = null;
 
                 // Entries that name an existing file are store files that open a store and set
                 // the output folder. Other entries are folder names exported from the store opened
@@ -233,11 +231,11 @@ namespace PstExport
                             if (!folderName.Contains("Recoverable Items"))
                                 if (!folderName.Contains("Public Folders"))
                                     if (!ExportState.SanitizeNames)
-                                        ExportFoldersAsMhtml(subfolder, folderName, myselet_pst, pst);
+                                        ExportFoldersAsMhtml(subfolder, folderName, storeFolder, pst);
                                     else
                                     {
                                         if (folderName.Contains("Inbox"))
-                                            ExportFoldersAsMhtml(subfolder, folderName, myselet_pst, pst);
+                                            ExportFoldersAsMhtml(subfolder, folderName, storeFolder, pst);
                                     }
                             
                         
@@ -251,11 +249,11 @@ namespace PstExport
 
                         // "D:\Data\Sales Backup.pst" becomes "Sales Backup.pst" and then "Sales".
                         // A name without " Backup" loses only its extension: "Sales.pst" gives "Sales".
-                        string year = folderName.Substring(folderName.LastIndexOf(@"\") + 1);
-                        year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
-                        ExportState.CurrentOutputName = year + ".eml";
-                        DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
-                        myselet_pst = SOTEMBASEPATH + year + @"\";
+                        string storeName = folderName.Substring(folderName.LastIndexOf(@"\") + 1);
+                        storeName = storeName.Contains(" Backup") ? storeName.Substring(0, storeName.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(storeName);
+                        ExportState.CurrentOutputName = storeName + ".eml";
+                        Directory.CreateDirectory(exportFolder + storeName);
+                        storeFolder = exportFolder + storeName + @"\";
                        
                         pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(folderName);
@@ -271,22 +269,22 @@ namespace PstExport
                 // store path must contain no colon.
                 string pstpath = ExportState.SelectedFolderPath.Substring(0, ExportState.SelectedFolderPath.IndexOf(":", 2));
                 string folder = ExportState.SelectedFolderPath.Substring(ExportState.SelectedFolderPath.IndexOf(":", 2) + 1);
-                string year = pstpath.Substring(pstpath.LastIndexOf(@"\") + 1);
-                year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
-                ExportState.CurrentOutputName = year + ".eml";
-                DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
-                SOTEMBASEPATH = SOTEMBASEPATH + year + @"\";
+                string storeName = pstpath.Substring(pstpath.LastIndexOf(@"\") + 1);
+                storeName = storeName.Contains(" Backup") ? storeName.Substring(0, storeName.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(storeName);
+                ExportState.CurrentOutputName = storeName + ".eml";
+                Directory.CreateDirectory(exportFolder + storeName);
+                exportFolder = exportFolder + storeName + @"\";
 
                 Aspose.Email.Storage.Pst.PersonalStorage pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pstpath);
                 var allsubfolders = pst.RootFolder.GetSubFolders();
                 if (!folder.Contains("Recoverable Items"))
                     if (!folder.Contains("Public Folders"))
                         if (!ExportState.SanitizeNames)
-                            ExportFoldersAsMhtml(allsubfolders, folder, SOTEMBASEPATH, pst);
+                            ExportFoldersAsMhtml(allsubfolders, folder, exportFolder, pst);
                         else
                         {
                             if (folder.Contains("Inbox"))
-                                ExportFoldersAsMhtml(allsubfolders, folder, SOTEMBASEPATH, pst);
+                                ExportFoldersAsMhtml(allsubfolders, folder, exportFolder, pst);
                         }
                         
                     
@@ -300,16 +298,16 @@ namespace PstExport
                 MessageBox.Show("Extraction Cancelled", ExportState.MessageCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
             else
             {
-                DialogResult dialogResult = MessageBox.Show("Extraction Completed Successfully", ExportState.MessageCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("Extraction Completed Successfully", ExportState.MessageCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             ExportState.IsCompleted = true;
 
-            if (Directory.Exists(RESTOREPATH))
+            if (Directory.Exists(rootExportFolder))
             {
 
-                // Opens the source-name folder that holds every year folder, not a single year.
+                // Opens the source-name folder that holds every store's folder, not a single store's.
                 // Quoted and without the trailing separator, the folder reaches Explorer as one argument.
-                Process.Start("explorer.exe", "\"" + RESTOREPATH.TrimEnd('\\') + "\"");
+                Process.Start("explorer.exe", "\"" + rootExportFolder.TrimEnd('\\') + "\"");
             }
         }
 
@@ -318,7 +316,7 @@ namespace PstExport
         /// </summary>
         public static void ExportPstFoldersAndNotify()
         {
-            string SOTEMBASEPATH = null;
+            string exportFolder = null;
             ExportState.ProcessedCount = 0;
 
             string baseFolder = ExportState.DestinationPath;
@@ -326,15 +324,15 @@ namespace PstExport
 
             if (!Directory.Exists(baseFolder + FolderName + DateTime.Now.ToString("dd-MM-yyyy")))
             {
-                DirectoryInfo di = Directory.CreateDirectory(ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\");
+                Directory.CreateDirectory(ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\");
             }
-            SOTEMBASEPATH = ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\";
-            string RESTOREPATH = SOTEMBASEPATH;
+            exportFolder = ExportState.DestinationPath + "\\" + "Extracted Data_EML_" + DateTime.Now.ToString("dd-MM-yyyy") + "\\" + ExportState.SourceFileName + "\\";
+            string rootExportFolder = exportFolder;
 
             if (!ExportState.UseDateFilter)
             {
                 Aspose.Email.Storage.Pst.PersonalStorage pst = null;
-                string myselet_pst = null;
+                string storeFolder = null;
 
                 foreach (string folderName in ExportState.DateFilters)
                 {
@@ -361,11 +359,11 @@ namespace PstExport
                             if (!folderName.Contains("Recoverable Items"))
                                 if (!folderName.Contains("Public Folders"))
                                     if (!ExportState.SanitizeNames)
-                                        ExportFoldersAsMsg(subfolder, folderName, myselet_pst, pst);
+                                        ExportFoldersAsMsg(subfolder, folderName, storeFolder, pst);
                                     else
                                     {
                                         if (folderName.Contains("Inbox"))
-                                            ExportFoldersAsMsg(subfolder, folderName, myselet_pst, pst);
+                                            ExportFoldersAsMsg(subfolder, folderName, storeFolder, pst);
                                     }
 
                         
@@ -373,13 +371,13 @@ namespace PstExport
                     else
                     {
 
-                        string year = folderName.Substring(folderName.LastIndexOf(@"\") + 1);
+                        string storeName = folderName.Substring(folderName.LastIndexOf(@"\") + 1);
                         // A file name without " Backup" loses only its extension.
-                        year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
-                        ExportState.CurrentOutputName = year + ".eml";
-                        DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
+                        storeName = storeName.Contains(" Backup") ? storeName.Substring(0, storeName.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(storeName);
+                        ExportState.CurrentOutputName = storeName + ".eml";
+                        Directory.CreateDirectory(exportFolder + storeName);
 
-                        myselet_pst = SOTEMBASEPATH + year + @"\";
+                        storeFolder = exportFolder + storeName + @"\";
                         pst?.Dispose();
                         pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(folderName);
 
@@ -392,11 +390,11 @@ namespace PstExport
             {
                 string pstpath = ExportState.SelectedFolderPath.Substring(0, ExportState.SelectedFolderPath.IndexOf(":", 2));
                 string folder = ExportState.SelectedFolderPath.Substring(ExportState.SelectedFolderPath.IndexOf(":", 2) + 1);
-                string year = pstpath.Substring(pstpath.LastIndexOf(@"\") + 1);
-                year = year.Contains(" Backup") ? year.Substring(0, year.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(year);
-                ExportState.CurrentOutputName = year + ".eml";
-                DirectoryInfo di = Directory.CreateDirectory(SOTEMBASEPATH + year);
-                SOTEMBASEPATH = SOTEMBASEPATH + year + @"\";
+                string storeName = pstpath.Substring(pstpath.LastIndexOf(@"\") + 1);
+                storeName = storeName.Contains(" Backup") ? storeName.Substring(0, storeName.LastIndexOf(" Backup")) : Path.GetFileNameWithoutExtension(storeName);
+                ExportState.CurrentOutputName = storeName + ".eml";
+                Directory.CreateDirectory(exportFolder + storeName);
+                exportFolder = exportFolder + storeName + @"\";
 
                 Aspose.Email.Storage.Pst.PersonalStorage pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(pstpath);
 
@@ -404,11 +402,11 @@ namespace PstExport
                 if (!folder.Contains("Recoverable Items"))
                     if (!folder.Contains("Public Folders"))
                         if (!ExportState.SanitizeNames)
-                            ExportFoldersAsMsg(allsubfolders, folder, SOTEMBASEPATH, pst);
+                            ExportFoldersAsMsg(allsubfolders, folder, exportFolder, pst);
                         else
                         {
                             if (folder.Contains("Inbox"))
-                                ExportFoldersAsMsg(allsubfolders, folder, SOTEMBASEPATH, pst);
+                                ExportFoldersAsMsg(allsubfolders, folder, exportFolder, pst);
                         }
                         
                     
@@ -419,7 +417,7 @@ namespace PstExport
 
             if (ExportState.IsCancelled)
             {
-                DialogResult dialogResult = MessageBox.Show("Extraction Cancelled", ExportState.MessageCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("Extraction Cancelled", ExportState.MessageCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
                 MessageBox.Show("Extraction Completed Successfully", ExportState.MessageCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -427,8 +425,8 @@ namespace PstExport
 
             ExportState.IsCompleted = true;
 
-            if (Directory.Exists(RESTOREPATH))
-                Process.Start("explorer.exe", RESTOREPATH);
+            if (Directory.Exists(rootExportFolder))
+                Process.Start("explorer.exe", rootExportFolder);
         }
     }
 }
