@@ -13,20 +13,20 @@ namespace PstExport
         /// </summary>
         public static void SplitToPst()
         {
-            DateTime Temp_DateTimeValue = DateTime.Now;
-            string Temp_SplittingOutputDirectory = null;
+            DateTime now = DateTime.Now;
+            string splitFolder = null;
             string outputRoot = ExportState.OutputRoot;
             string folderPrefix = StringTable.Get(162);
             // The checked, created and later used paths share one reading of DateTime.Now, so they
             // name the same directory, which the new mailbox files below need.
-            if (!Directory.Exists(outputRoot + folderPrefix + Temp_DateTimeValue.ToString(StringTable.Get(181))))
+            if (!Directory.Exists(outputRoot + folderPrefix + now.ToString(StringTable.Get(181))))
             {
                 string rootPath = ExportState.OutputRoot;
-                DirectoryInfo createdDirectory = Directory.CreateDirectory(rootPath + StringTable.Get(162) + Temp_DateTimeValue.ToString(StringTable.Get(181)) + StringTable.Get(159));
+                DirectoryInfo createdDirectory = Directory.CreateDirectory(rootPath + StringTable.Get(162) + now.ToString(StringTable.Get(181)) + StringTable.Get(159));
             }
             string basePath = ExportState.OutputRoot;
-            Temp_SplittingOutputDirectory = basePath + StringTable.Get(162) + Temp_DateTimeValue.ToString(StringTable.Get(181)) + StringTable.Get(159);
-            string outputDirectory = Temp_SplittingOutputDirectory;
+            splitFolder = basePath + StringTable.Get(162) + now.ToString(StringTable.Get(181)) + StringTable.Get(159);
+            string outputDirectory = splitFolder;
             string pstName = null;
             ExportState.ProcessedCount = 0;
             FolderInfo targetFolder = null;
@@ -37,9 +37,9 @@ namespace PstExport
             {
                 if (!ExportState.SplitByFile)
                 {
-                    Temp_DateTimeValue = DateTime.Now;
-                    pstName = StringTable.Get(1163) + Temp_DateTimeValue.ToString(StringTable.Get(864));
-                    targetPst = PersonalStorage.Create(Temp_SplittingOutputDirectory + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
+                    now = DateTime.Now;
+                    pstName = StringTable.Get(1163) + now.ToString(StringTable.Get(864));
+                    targetPst = PersonalStorage.Create(splitFolder + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
                     targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1192), StandardIpmFolder.Calendar);
                     targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1203), StandardIpmFolder.Contacts);
                     targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1220), StandardIpmFolder.DeletedItems);
@@ -68,8 +68,8 @@ namespace PstExport
                         FolderInfoCollection subFolders = sourcePst.RootFolder.GetSubFolders();
                         // With SanitizeNames set, only folder entries containing
                         // StringTable.Get(249) are copied.
-                        if (!ExportState.SanitizeNames) CopyFolderTree(subFolders, sourceFile, targetFolder, sourcePst, targetPst, Temp_SplittingOutputDirectory, pstName, sourceName);
-                        else if (sourceFile.Contains(StringTable.Get(249))) CopyFolderTree(subFolders, sourceFile, targetFolder, sourcePst, targetPst, Temp_SplittingOutputDirectory, pstName, sourceName);
+                        if (!ExportState.SanitizeNames) CopyFolderTree(subFolders, sourceFile, targetFolder, sourcePst, targetPst, splitFolder, pstName, sourceName);
+                        else if (sourceFile.Contains(StringTable.Get(249))) CopyFolderTree(subFolders, sourceFile, targetFolder, sourcePst, targetPst, splitFolder, pstName, sourceName);
                     }
                     else
                     {
@@ -96,7 +96,7 @@ namespace PstExport
                             pstName = fileName;
                             sourceName = fileName;
                             targetPst?.Dispose();
-                            targetPst = PersonalStorage.Create(Temp_SplittingOutputDirectory + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
+                            targetPst = PersonalStorage.Create(splitFolder + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1192), StandardIpmFolder.Calendar);
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1203), StandardIpmFolder.Contacts);
                             targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1220), StandardIpmFolder.DeletedItems);
@@ -136,13 +136,13 @@ namespace PstExport
                 if (ExportState.SplitByFile)
                 {
                     pstName = fileName;
-                    targetPst = PersonalStorage.Create(Temp_SplittingOutputDirectory + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
+                    targetPst = PersonalStorage.Create(splitFolder + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
                 }
                 else
                 {
-                    Temp_DateTimeValue = DateTime.Now;
-                    pstName = StringTable.Get(1163) + Temp_DateTimeValue.ToString(StringTable.Get(864));
-                    targetPst = PersonalStorage.Create(Temp_SplittingOutputDirectory + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
+                    now = DateTime.Now;
+                    pstName = StringTable.Get(1163) + now.ToString(StringTable.Get(864));
+                    targetPst = PersonalStorage.Create(splitFolder + pstName + StringTable.Get(944), FileFormatVersion.Unicode);
                     if (targetPst.RootFolder.GetSubFolder(fileName) == null)
                     {
                         targetPst.RootFolder.AddSubFolder(fileName);
@@ -162,8 +162,8 @@ namespace PstExport
                 targetFolder = targetPst.CreatePredefinedFolder(StringTable.Get(1308), StandardIpmFolder.SentItems);
                 if (!ExportState.SplitByFile) targetFolder = targetPst.RootFolder.GetSubFolder(fileName);
                 sourceName = fileName;
-                if (!ExportState.SanitizeNames) CopyFolderTree(subFolders, folderPath, targetFolder, sourcePst, targetPst, Temp_SplittingOutputDirectory, pstName, sourceName);
-                else if (folderPath.Contains(StringTable.Get(249))) CopyFolderTree(subFolders, folderPath, targetFolder, sourcePst, targetPst, Temp_SplittingOutputDirectory, pstName, sourceName);
+                if (!ExportState.SanitizeNames) CopyFolderTree(subFolders, folderPath, targetFolder, sourcePst, targetPst, splitFolder, pstName, sourceName);
+                else if (folderPath.Contains(StringTable.Get(249))) CopyFolderTree(subFolders, folderPath, targetFolder, sourcePst, targetPst, splitFolder, pstName, sourceName);
                 sourcePst.Dispose();
             }
             // The last opened source and target are disposed here; either is null when no source
@@ -196,8 +196,8 @@ namespace PstExport
         /// </summary>
         public static void SplitToDirectories()
         {
-            DateTime Temp_DateTimeValue;
-            string Temp_SplittingOutEmailFromSplittingPstDirectory = null;
+            DateTime now;
+            string exportFolder = null;
             ExportState.ProcessedCount = 0;
             string outputRoot = ExportState.OutputRoot;
             string folderPrefix = StringTable.Get(162);
@@ -210,8 +210,8 @@ namespace PstExport
                 Directory.CreateDirectory(newDirectory);
             }
             string basePath = String.Concat(ExportState.OutputRoot, StringTable.Get(162), DateTime.Now.ToString(StringTable.Get(181)), StringTable.Get(159), ExportState.ExportFolderName, StringTable.Get(159));
-            Temp_SplittingOutEmailFromSplittingPstDirectory = basePath;
-            string outputDirectory = Temp_SplittingOutEmailFromSplittingPstDirectory;
+            exportFolder = basePath;
+            string outputDirectory = exportFolder;
             if (Directory.Exists(OutputFolder + StringTable.Get(407)))
             {
                 // Existence is tested on the StringTable.Get(407) path, but files are listed and
@@ -253,10 +253,10 @@ namespace PstExport
                         String fileName = sourceFile.Substring(sourceFile.LastIndexOf(StringTable.Get(159)) + 1);
                         fileName = fileName.Substring(0, fileName.LastIndexOf(StringTable.Get(222)));
                         ExportState.CurrentFileName = fileName + StringTable.Get(225);
-                        DirectoryInfo fileDirectory = Directory.CreateDirectory(Temp_SplittingOutEmailFromSplittingPstDirectory + fileName);
+                        DirectoryInfo fileDirectory = Directory.CreateDirectory(exportFolder + fileName);
                         // sourceName holds the per-file output directory, with a trailing
                         // StringTable.Get(159), for the folders that follow.
-                        sourceName = Temp_SplittingOutEmailFromSplittingPstDirectory + fileName + StringTable.Get(159);
+                        sourceName = exportFolder + fileName + StringTable.Get(159);
                         // Unlike SplitToPst, an open failure here is not caught and ends the whole
                         // export.
                         sourcePst?.Dispose();
@@ -274,16 +274,16 @@ namespace PstExport
                 String fileName = sourcePath.Substring(sourcePath.LastIndexOf(StringTable.Get(159)) + 1);
                 fileName = fileName.Substring(0, fileName.LastIndexOf(StringTable.Get(222)));
                 ExportState.CurrentFileName = fileName + StringTable.Get(225);
-                DirectoryInfo fileDirectory = Directory.CreateDirectory(Temp_SplittingOutEmailFromSplittingPstDirectory + fileName);
+                DirectoryInfo fileDirectory = Directory.CreateDirectory(exportFolder + fileName);
                 // outputDirectory was captured before this change, so the folder opened at the end
                 // is the export root, not this per-file subfolder.
-                Temp_SplittingOutEmailFromSplittingPstDirectory = Temp_SplittingOutEmailFromSplittingPstDirectory + fileName + StringTable.Get(159);
+                exportFolder = exportFolder + fileName + StringTable.Get(159);
                 PersonalStorage sourcePst = PersonalStorage.FromFile(sourcePath);
                 FolderInfoCollection subFolders = sourcePst.RootFolder.GetSubFolders();
                 if (!folderPath.Contains(StringTable.Get(234)))
                     if (!folderPath.Contains(StringTable.Get(439)))
-                        if (!ExportState.SanitizeNames) ExportFoldersAsPdfThroughWord(subFolders, folderPath, Temp_SplittingOutEmailFromSplittingPstDirectory, sourcePst, OutputFolder);
-                        else if (folderPath.Contains(StringTable.Get(249))) ExportFoldersAsPdfThroughWord(subFolders, folderPath, Temp_SplittingOutEmailFromSplittingPstDirectory, sourcePst, OutputFolder);
+                        if (!ExportState.SanitizeNames) ExportFoldersAsPdfThroughWord(subFolders, folderPath, exportFolder, sourcePst, OutputFolder);
+                        else if (folderPath.Contains(StringTable.Get(249))) ExportFoldersAsPdfThroughWord(subFolders, folderPath, exportFolder, sourcePst, OutputFolder);
                 sourcePst.Dispose();
             }
             ExportState.SavedCount = ExportState.FolderItemCount;
