@@ -152,22 +152,22 @@ namespace PstExport {
                     //Export it
 
                     
-                    Microsoft.Office.Interop.Word.Application convertAplication = new Microsoft.Office.Interop.Word.Application();
+                    Microsoft.Office.Interop.Word.Application wordApplication = new Microsoft.Office.Interop.Word.Application();
                     Microsoft.Office.Interop.Word.Document convertDocument = null;
 
 
                     try
                     {
-                    Microsoft.Office.Interop.Word.Documents docs = convertAplication.Documents;
+                    Microsoft.Office.Interop.Word.Documents docs = wordApplication.Documents;
                     object missingValue = Type.Missing;
 
                     convertDocument = docs.Add(ref missingValue, ref missingValue, ref missingValue, ref missingValue);
                     // The blank document is closed before the HTML opens in its place.
                     convertDocument.Close(false, Type.Missing, Type.Missing);
 
-                    convertAplication.Visible = false;
+                    wordApplication.Visible = false;
 
-                    Documents documents = convertAplication.Documents;
+                    Documents documents = wordApplication.Documents;
 
 
                     missingValue = Type.Missing;
@@ -213,7 +213,7 @@ namespace PstExport {
                     convertDocument.Close(false, Type.Missing, Type.Missing);
 
 
-                    convertAplication.Quit(Type.Missing, Type.Missing, Type.Missing);
+                    wordApplication.Quit(Type.Missing, Type.Missing, Type.Missing);
                     }
                     catch
                     {
@@ -222,7 +222,7 @@ namespace PstExport {
                     try { convertDocument.Close(false, Type.Missing, Type.Missing); } catch { }
 
 
-                    convertAplication.Quit(Type.Missing, Type.Missing, Type.Missing);
+                    wordApplication.Quit(Type.Missing, Type.Missing, Type.Missing);
                     }
                     catch
                     {
