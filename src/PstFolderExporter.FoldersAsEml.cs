@@ -108,8 +108,8 @@ namespace PstExport {
                                             // there are fewer than three parts, indexing throws,
                                             // the outer catch swallows the error, and the message
                                             // is not counted.
-                                            string day = deliveryText.Substring(0, date.ToString().IndexOf(" "));
-                                            string[] timestring = day.Contains("-") ? day.Split('-') : day.Split('/', '.');
+                                            string datePart = deliveryText.Substring(0, date.ToString().IndexOf(" "));
+                                            string[] dateParts = datePart.Contains("-") ? datePart.Split('-') : datePart.Split('/', '.');
                                             string fileName = message.Subject.clean();
                                             string sender = (message.SenderName ?? "").clean();
                                             // With "0" or any value not listed, the file name is
@@ -118,35 +118,35 @@ namespace PstExport {
                                             {
                                                 if (ExportState.NameFormat == "1")
                                                 {
-                                                    day = timestring[0] + "-" + timestring[1] + "-" + timestring[2];
-                                                    fileName = fileName + day;
+                                                    datePart = dateParts[0] + "-" + dateParts[1] + "-" + dateParts[2];
+                                                    fileName = fileName + datePart;
                                                 }
                                                 else if (ExportState.NameFormat == "2")
                                                 {
                                                     // Reverses the part order. For example,
                                                     // ["03","14","2024"] becomes "2024-14-03".
-                                                    day = timestring[2] + "-" + timestring[1] + "-" + timestring[0];
-                                                    fileName = sender + fileName + day;
+                                                    datePart = dateParts[2] + "-" + dateParts[1] + "-" + dateParts[0];
+                                                    fileName = sender + fileName + datePart;
                                                 }
                                                 else if (ExportState.NameFormat == "3")
                                                 {
-                                                    day = timestring[0] + "-" + timestring[1] + "-" + timestring[2];
-                                                    fileName = day + sender + fileName;
+                                                    datePart = dateParts[0] + "-" + dateParts[1] + "-" + dateParts[2];
+                                                    fileName = datePart + sender + fileName;
                                                 }
                                                 else if (ExportState.NameFormat == "4")
                                                 {
-                                                    day = timestring[2] + "-" + timestring[1] + "-" + timestring[0];
-                                                    fileName = day + sender + fileName;
+                                                    datePart = dateParts[2] + "-" + dateParts[1] + "-" + dateParts[0];
+                                                    fileName = datePart + sender + fileName;
                                                 }
                                                 else if (ExportState.NameFormat == "5")
                                                 {
-                                                    day = timestring[1] + "-" + timestring[0] + "-" + timestring[2];
-                                                    fileName = day + sender + fileName;
+                                                    datePart = dateParts[1] + "-" + dateParts[0] + "-" + dateParts[2];
+                                                    fileName = datePart + sender + fileName;
                                                 }
                                                 else if (ExportState.NameFormat == "6")
                                                 {
-                                                    day = timestring[2] + "-" + timestring[1] + "-" + timestring[0];
-                                                    fileName = day + fileName;
+                                                    datePart = dateParts[2] + "-" + dateParts[1] + "-" + dateParts[0];
+                                                    fileName = datePart + fileName;
                                                 }
                                             }
                                             try
