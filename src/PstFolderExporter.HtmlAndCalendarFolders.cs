@@ -105,70 +105,70 @@ namespace PstExport
                                         }
                                         var mapi = storage.ExtractMessage(msg);
 
-                                        var bngl = false;
+                                        var include = false;
                                         // The date filter is an exact string match against
                                         // ClientSubmitTime.ToString(), so the filter strings must
                                         // be built with the same culture format.
                                         if (!ExportState.UseDateFilter)
-                                            bngl = true;
+                                            include = true;
                                         else
                                             foreach (string m in ExportState.DateFilters)
-                                                if (m == mapi.ClientSubmitTime.ToString()) bngl = true;
+                                                if (m == mapi.ClientSubmitTime.ToString()) include = true;
 
-                                        var flt = true;
+                                        var isValid = true;
                                         // A failed range check overrides a date filter match.
                                         if (ExportState.ValidateItems)
                                         {
-                                            flt = IsWithinDateRange(mapi);
-                                            if (!flt)
-                                                bngl = false;
+                                            isValid = IsWithinDateRange(mapi);
+                                            if (!isValid)
+                                                include = false;
                                         }
 
-                                        if (bngl)
+                                        if (include)
                                         {
                                             string DeliveryTime = mapi.DeliveryTime.ToString();
                                             // The date part is the text before the first space of
                                             // the culture-formatted DeliveryTime. It is split on
                                             // '-', or on '/' or '.', and the name formats below
                                             // reorder those three pieces by position.
-                                            string dm = DeliveryTime.Substring(0, mapi.DeliveryTime.ToString().IndexOf(" "));
+                                            string datePart = DeliveryTime.Substring(0, mapi.DeliveryTime.ToString().IndexOf(" "));
                                             string[] dates;
-                                            if (dm.Contains("-"))
-                                                dates = dm.Split(new char[] { '-' });
+                                            if (datePart.Contains("-"))
+                                                dates = datePart.Split(new char[] { '-' });
                                             else
-                                                dates = dm.Split(new char[] { '/', '.' });
+                                                dates = datePart.Split(new char[] { '/', '.' });
                                             var subject = mapi.Subject.clean();
                                             var sender = mapi.SenderName;
                                             if (ExportState.NameFormat != "")
                                                 if (ExportState.NameFormat == "[Year-Month-Day] Subject")
                                                 {
-                                                    dm = dates[0] + "-" + dates[1] + "-" + dates[2];
-                                                    subject = dm + subject;
+                                                    datePart = dates[0] + "-" + dates[1] + "-" + dates[2];
+                                                    subject = datePart + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Day-Month-Year] Subject")
                                                 {
-                                                    dm = dates[2] + "-" + dates[1] + "-" + dates[0];
-                                                    subject = dm + subject;
+                                                    datePart = dates[2] + "-" + dates[1] + "-" + dates[0];
+                                                    subject = datePart + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Year-Month-Day] Sender Subject")
                                                 {
-                                                    dm = dates[0] + "-" + dates[1] + "-" + dates[2];
-                                                    subject = dm + sender + subject;
+                                                    datePart = dates[0] + "-" + dates[1] + "-" + dates[2];
+                                                    subject = datePart + sender + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Day-Month-Year] Sender Subject")
                                                 {
-                                                    dm = dates[2] + "-" + dates[1] + "-" + dates[0];
-                                                    subject = dm + sender + subject;
+                                                    datePart = dates[2] + "-" + dates[1] + "-" + dates[0];
+                                                    subject = datePart + sender + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Month-Day-Year] Sender Subject")
                                                 {
-                                                    dm = dates[1] + "-" + dates[0] + "-" + dates[2];
-                                                    subject = dm + sender + subject;
+                                                    datePart = dates[1] + "-" + dates[0] + "-" + dates[2];
+                                                    subject = datePart + sender + subject;
                                                 }
                                                 else if (ExportState.NameFormat == "[Month-Day-Year] Subject")
                                                 {
-                                                    dm = dates[1] + "-" + dates[0] + "-" + dates[2];
-                                                    subject = dm + subject;
+                                                    datePart = dates[1] + "-" + dates[0] + "-" + dates[2];
+                                                    subject = datePart + subject;
                                                 }
                                             // Invalid characters are stripped after the name is
                                             // assembled, so the sender and date pieces are cleaned
@@ -181,14 +181,14 @@ namespace PstExport
                                                 else
                                                 {
                                                     // The first free suffix is used: (1), (2) and so on.
-                                                    int aa = 1;
+                                                    int copyNumber = 1;
                                                     while (true)
                                                     {
-                                                        if (!File.Exists(outputPath + folder + @"\" + subject + "(" + aa.ToString() + ").html"))
+                                                        if (!File.Exists(outputPath + folder + @"\" + subject + "(" + copyNumber.ToString() + ").html"))
                                                             break;
-                                                        aa++;
+                                                        copyNumber++;
                                                     }
-                                                    mapi.Save(outputPath + folder + @"\" + subject + "(" + aa.ToString() + ").html", SaveOptions.DefaultHtml);
+                                                    mapi.Save(outputPath + folder + @"\" + subject + "(" + copyNumber.ToString() + ").html", SaveOptions.DefaultHtml);
                                                 }
                                             }
                                             catch
@@ -291,14 +291,14 @@ namespace PstExport
                                             // them.
                                             MapiCalendar apt = (MapiCalendar)mapi.ToMapiMessageItem();
 
-                                            var bngl = false;
+                                            var include = false;
                                             if (!ExportState.UseDateFilter)
-                                                bngl = true;
+                                                include = true;
                                             else
                                                 foreach (string m in ExportState.DateFilters)
-                                                    if (m == apt.StartDate.ToString()) bngl = true;
+                                                    if (m == apt.StartDate.ToString()) include = true;
 
-                                            if (bngl)
+                                            if (include)
                                             {
                                                 var subject = StripInvalidFileNameChars(apt.Subject.clean());
 
@@ -306,14 +306,14 @@ namespace PstExport
                                                     apt.Save(outputPath + folder.Replace(@"/", @"\") + @"\" + subject + ".ics", AppointmentSaveFormat.Ics);
                                                 else
                                                 {
-                                                    int yu = 1;
+                                                    int copyNumber = 1;
                                                     while (true)
                                                     {
-                                                        if (!File.Exists(outputPath + folder + @"\" + subject + "(" + yu.ToString() + ").ics"))
+                                                        if (!File.Exists(outputPath + folder + @"\" + subject + "(" + copyNumber.ToString() + ").ics"))
                                                             break;
-                                                        yu++;
+                                                        copyNumber++;
                                                     }
-                                                    apt.Save(outputPath + folder + @"\" + subject + "(" + yu.ToString() + ").ics", AppointmentSaveFormat.Ics);
+                                                    apt.Save(outputPath + folder + @"\" + subject + "(" + copyNumber.ToString() + ").ics", AppointmentSaveFormat.Ics);
                                                 }
                                                 ExportState.SavedCount++;
 
