@@ -57,8 +57,8 @@ namespace PstExport
                                 }
                             }
                         }
-                        int esp = folder.ContentCount;
-                        ExportState.FolderItemCount = esp;
+                        int contentCount = folder.ContentCount;
+                        ExportState.FolderItemCount = contentCount;
                         int i = 0;
                         while (!ExportState.IsCancelled)
                         {
@@ -66,17 +66,17 @@ namespace PstExport
                             {
                                 if (ExportState.SavedCount >= 20) break;
                             }
-                            if (i >= esp) break;
+                            if (i >= contentCount) break;
                             MessageInfoCollection messages = folder.GetContents(i, 100);
                             i += 100;
-                            foreach (MessageInfo myc in messages)
+                            foreach (MessageInfo messageInfo in messages)
                             {
                                 try
                                 {
                                     if (ExportState.IsCancelled) break;
                                     if (ExportState.LimitEnabled && ExportState.SavedCount >= 20) break;
                                     while (ExportState.IsPaused) Application.DoEvents();
-                                    MapiMessage message = pst.ExtractMessage(myc);
+                                    MapiMessage message = pst.ExtractMessage(messageInfo);
                                     bool found = false;
                                     if (!ExportState.UseDateFilter) found = true;
                                     else
@@ -109,19 +109,19 @@ namespace PstExport
                                         }
 
                                         string fileName = message.Subject.clean();
-                                        string sn = message.SenderName;
+                                        string senderName = message.SenderName;
                                         if (File.Exists(tempFolder + fileName + ".tmp1"))
                                         {
-                                            int z = 1;
+                                            int copyNumber = 1;
                                             while (true)
                                             {
-                                                if (!File.Exists(tempFolder + fileName + "_(" + z + ").tmp1"))
+                                                if (!File.Exists(tempFolder + fileName + "_(" + copyNumber + ").tmp1"))
                                                 {
                                                     break;
                                                 }
-                                                z++;
+                                                copyNumber++;
                                             }
-                                            fileName = fileName + "_(" + z + ")";
+                                            fileName = fileName + "_(" + copyNumber + ")";
                                         }
                                         try
                                         {
@@ -133,7 +133,7 @@ namespace PstExport
                                             message.Save(tempFolder + fileName + ".tmp1", Aspose.Email.SaveOptions.DefaultHtml);
                                         }
                                         string htmlall = File.ReadAllText(tempFolder + fileName + ".tmp1");
-                                        MapiAttachmentCollection atts = pst.ExtractAttachments(myc);
+                                        MapiAttachmentCollection atts = pst.ExtractAttachments(messageInfo);
                                         if (atts.Count != 0)
                                         {
                                             foreach (MapiAttachment at in atts)
@@ -170,22 +170,22 @@ namespace PstExport
                                                     else if (ExportState.NameFormat == "YYYY-MM-DD")
                                                     {
                                                         datePart = dateParts[2] + "-" + dateParts[1] + "-" + dateParts[0];
-                                                        fileName = sn + fileName + datePart;
+                                                        fileName = senderName + fileName + datePart;
                                                     }
                                                     else if (ExportState.NameFormat == "IDD-MM-YYYY")
                                                     {
                                                         datePart = dateParts[0] + "-" + dateParts[1] + "-" + dateParts[2];
-                                                        fileName = datePart + sn + fileName;
+                                                        fileName = datePart + senderName + fileName;
                                                     }
                                                     else if (ExportState.NameFormat == "IYYYY-MM-DD")
                                                     {
                                                         datePart = dateParts[2] + "-" + dateParts[1] + "-" + dateParts[0];
-                                                        fileName = datePart + sn + fileName;
+                                                        fileName = datePart + senderName + fileName;
                                                     }
                                                     else if (ExportState.NameFormat == "MM-DD-YYYY")
                                                     {
                                                         datePart = dateParts[1] + "-" + dateParts[0] + "-" + dateParts[2];
-                                                        fileName = datePart + sn + fileName;
+                                                        fileName = datePart + senderName + fileName;
                                                     }
                                                     else if (ExportState.NameFormat == "MM-YYYY-DD")
                                                     {
@@ -199,17 +199,17 @@ namespace PstExport
                                                 }
                                                 else
                                                 {
-                                                    int y = 1;
+                                                    int copyNumber = 1;
                                                     while (true)
                                                     {
-                                                        if (!File.Exists(outputPath + relativePath + @"\" + fileName + "_(" + y + ").pdf"))
+                                                        if (!File.Exists(outputPath + relativePath + @"\" + fileName + "_(" + copyNumber + ").pdf"))
                                                         {
                                                             break;
                                                         }
-                                                        y++;
+                                                        copyNumber++;
                                                     }
-                                                    File.WriteAllBytes(outputPath + relativePath + @"\" + fileName + "_(" + y + ").pdf", pdfBytes);
-                                                    fileName = fileName + "_(" + y + ")";
+                                                    File.WriteAllBytes(outputPath + relativePath + @"\" + fileName + "_(" + copyNumber + ").pdf", pdfBytes);
+                                                    fileName = fileName + "_(" + copyNumber + ")";
                                                 }
                                                 if (ExportState.EmbedAttachments) EmbedAttachmentsInPdf(outputPath + relativePath + @"\" + fileName, tempFolder + @"One Attachment\");
                                             }
@@ -219,16 +219,16 @@ namespace PstExport
                                                     File.WriteAllBytes(tempFolder + fileName + ".pdf", pdfBytes);
                                                 else
                                                 {
-                                                    int y = 1;
+                                                    int copyNumber = 1;
                                                     while (true)
                                                     {
-                                                        if (!File.Exists(tempFolder + fileName + "_(" + y + ").pdf"))
+                                                        if (!File.Exists(tempFolder + fileName + "_(" + copyNumber + ").pdf"))
                                                         {
                                                             break;
                                                         }
-                                                        y++;
+                                                        copyNumber++;
                                                     }
-                                                    File.WriteAllBytes(tempFolder + fileName + "_(" + y + ").pdf", pdfBytes);
+                                                    File.WriteAllBytes(tempFolder + fileName + "_(" + copyNumber + ").pdf", pdfBytes);
                                                 }
                                             }
                                         }
@@ -279,18 +279,18 @@ namespace PstExport
         }
         private static Boolean IsWithinDateRange(MapiMessage message) // minmax
         {
-            DateTime ms = new DateTime();
-            ms = message.DeliveryTime.Date;
-            int nsn = 0;
+            DateTime deliveryDate = new DateTime();
+            deliveryDate = message.DeliveryTime.Date;
+            int checks = 0;
             int hits = 0;
             try
             {
                 try
                 {
-                    nsn++; var value1 = ExportState.StartDate.Date;
+                    checks++; var value1 = ExportState.StartDate.Date;
                     var value2 = ExportState.EndDate.Date;
                     DateTime value1NoTime = new DateTime(value1.Year, value1.Month, value1.Day);
-                    DateTime dd1 = new DateTime(ms.Year, ms.Month, ms.Day);
+                    DateTime dd1 = new DateTime(deliveryDate.Year, deliveryDate.Month, deliveryDate.Day);
                     var value1Value = DateTime.Compare(dd1, value1NoTime);
                     if (value1Value >= 0)
                     {
@@ -309,9 +309,9 @@ namespace PstExport
             {
 
             }
-            if (nsn == 0) return true;
+            if (checks == 0) return true;
             else
-                if (hits > 0 && nsn == hits) return true;
+                if (hits > 0 && checks == hits) return true;
             return false;
         }
     }
