@@ -80,48 +80,48 @@ internal partial class PstFolderExporter
                             {
                                 break;
                             }
-                            var mm = storage.ExtractMessage(item);
-                            bool flag = false;
+                            var message = storage.ExtractMessage(item);
+                            bool include = false;
                             // A message passes the date filter only if its ClientSubmitTime,
                             // turned into a string, exactly matches one entry. The result
                             // therefore depends on the culture's date format.
                             if (!ExportState.UseDateFilter)
                             {
-                                flag = true;
+                                include = true;
                             }
                             else
                             {
-                                foreach (string item2 in ExportState.DateFilters)
+                                foreach (string filter in ExportState.DateFilters)
                                 {
-                                    if (item2 == mm.ClientSubmitTime.ToString())
+                                    if (filter == message.ClientSubmitTime.ToString())
                                     {
-                                        flag = true;
+                                        include = true;
                                     }
                                 }
                             }
-                            bool flag2 = true;
+                            bool isValid = true;
                             if (ExportState.ValidateItems)
                             {
                                 // A failed range check overrides a date-filter match.
-                                flag2 = IsWithinDateRange(mm);
-                                if (!flag2)
+                                isValid = IsWithinDateRange(message);
+                                if (!isValid)
                                 {
-                                    flag = false;
+                                    include = false;
                                 }
                             }
-                            if (flag)
+                            if (include)
                             {
-                                string text = mm.DeliveryTime.ToString();
+                                string text = message.DeliveryTime.ToString();
                                 // If the separator is missing, Substring throws. The outer catch
                                 // then skips the message without counting it as processed.
-                                string str = text.Substring(0, mm.DeliveryTime.ToString().IndexOf(StringTable.Get(2099)));
+                                string str = text.Substring(0, message.DeliveryTime.ToString().IndexOf(StringTable.Get(2099)));
                                 // The parts are taken as three date fields. The name formats below
                                 // reorder indexes 0 to 2, and fewer than three parts throws inside
                                 // the outer catch.
                                 string[] array2 = str.Contains(StringTable.Get(2102)) ? str.Split('-') : str.Split('/', '.');
                                 array = array2;
-                                string str2 = Imperial_Export.StringExtention.clean(mm.Subject);
-                                string senderName = mm.SenderName != null ? Imperial_Export.StringExtention.clean(mm.SenderName) : mm.SenderName;
+                                string str2 = Imperial_Export.StringExtention.clean(message.Subject);
+                                string senderName = message.SenderName != null ? Imperial_Export.StringExtention.clean(message.SenderName) : message.SenderName;
                                 // This format, and any format not listed, keeps the cleaned
                                 // subject alone as the name.
                                 if (ExportState.NameFormat != StringTable.Get(2105))
@@ -163,7 +163,7 @@ internal partial class PstFolderExporter
                                 {
                                     if (!File.Exists(outputPath + arg + StringTable.Get(159) + str2 + StringTable.Get(2775)))
                                     {
-                                        mm.Save(outputPath + arg + StringTable.Get(159) + str2 + StringTable.Get(2775), SaveOptions.DefaultMsg);
+                                        message.Save(outputPath + arg + StringTable.Get(159) + str2 + StringTable.Get(2775), SaveOptions.DefaultMsg);
                                     }
                                     else
                                     {
@@ -178,7 +178,7 @@ internal partial class PstFolderExporter
                                             }
                                             num++;
                                         }
-                                        mm.Save(outputPath + arg + StringTable.Get(159) + str2 + StringTable.Get(2080) + num + StringTable.Get(2784), SaveOptions.DefaultMsg);
+                                        message.Save(outputPath + arg + StringTable.Get(159) + str2 + StringTable.Get(2080) + num + StringTable.Get(2784), SaveOptions.DefaultMsg);
                                     }
                                 }
                                 catch
