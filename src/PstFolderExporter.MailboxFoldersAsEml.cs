@@ -57,13 +57,13 @@ namespace PstExport
                     System.IO.DirectoryInfo directoryInfo = System.IO.Directory.CreateDirectory(exportPath + str);
                     int contentCount = info.ContentCount;
                     ExportState.FolderItemCount = contentCount;
-                    int num3 = 0;
+                    int offset = 0;
                     // Reads the folder in pages of 100; with 250 items the pages start at 0, 100
                     // and 200. It also stops once cancelled or once twenty messages are saved
                     // while the limit is on.
-                    while (!(ExportState.IsCancelled || (ExportState.LimitEnabled && (ExportState.SavedCount >= 20))) && (num3 < contentCount))
+                    while (!(ExportState.IsCancelled || (ExportState.LimitEnabled && (ExportState.SavedCount >= 20))) && (offset < contentCount))
                     {
-                        using (List<MessageInfo>.Enumerator enumerator2 = info.GetContents(num3, 100).GetEnumerator())
+                        using (List<MessageInfo>.Enumerator enumerator2 = info.GetContents(offset, 100).GetEnumerator())
                         {
                             while (enumerator2.MoveNext())
                             {
@@ -96,11 +96,11 @@ namespace PstExport
                                         {
                                             while (enumerator3.MoveNext())
                                             {
-                                                string current2 = enumerator3.Current;
+                                                string filter = enumerator3.Current;
                                                 // Compares against the current culture's text form
                                                 // of the submit time, including the time part, so a
                                                 // filter entry must match that text exactly.
-                                                if (current2 == message.ClientSubmitTime.ToString())
+                                                if (filter == message.ClientSubmitTime.ToString())
                                                 {
                                                     matches = true;
                                                 }
@@ -207,7 +207,7 @@ namespace PstExport
                                 }
                             }
                         }
-                        num3 += 100;
+                        offset += 100;
                     }
                     // The matched folder's own subfolders are not searched.
                     continue;
