@@ -165,7 +165,7 @@ namespace PstExport
                                 // The writer is disposed on cancel, limit or error, so the rows
                                 // already written are flushed.
                                 if (sw != null)
-                                    ((IDisposable)sw).Dispose();
+                                    sw.Dispose();
                             }
                         }
                         else if (selectedPath.Contains(folderInfo.RetrieveFullPath().Replace(StringTable.Get(159), StringTable.Get(156))))

@@ -102,10 +102,10 @@ namespace PstExport
                             // conversion.
                             excel.DisplayAlerts = false;
                             // The third argument opens the workbook read-only.
-                            workbook = excel.Workbooks.Open(source, Type.Missing, (Object)true, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                            workbook = excel.Workbooks.Open(source, Type.Missing, true, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                             // Standard quality and document properties are included, and print
                             // areas are honoured.
-                            workbook.ExportAsFixedFormat(Microsoft.Office.Interop.Excel.XlFixedFormatType.xlTypePDF, target, (Object)Microsoft.Office.Interop.Excel.XlFixedFormatQuality.xlQualityStandard, (Object)true, (Object)false, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                            workbook.ExportAsFixedFormat(Microsoft.Office.Interop.Excel.XlFixedFormatType.xlTypePDF, target, Microsoft.Office.Interop.Excel.XlFixedFormatQuality.xlQualityStandard, true, false, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                             if (workbook != null)
                                 ((Microsoft.Office.Interop.Excel._Workbook)workbook).Close(Type.Missing, Type.Missing, Type.Missing);
                             if (excel != null)
@@ -305,15 +305,14 @@ namespace PstExport
                                             // token become tasks.
                                             if (folders[folderIndex].DisplayName.Contains(StringTable.GetString(234)))
                                             {
-                                                // The cast through object compiles for any item
-                                                // type; a mismatched item throws here, is swallowed
-                                                // below, and is still counted.
-                                                Aspose.Email.Mapi.MapiContact contact = (Aspose.Email.Mapi.MapiContact)(Object)message.ToMapiMessageItem();
+                                                // A mismatched item makes the cast throw; it is
+                                                // swallowed below, and is still counted.
+                                                Aspose.Email.Mapi.MapiContact contact = (Aspose.Email.Mapi.MapiContact)message.ToMapiMessageItem();
                                                 string contactId = ExportState.ExchangeClient.CreateContact(contact);
                                             }
                                             else if (folders[folderIndex].DisplayName.Contains(StringTable.GetString(439)))
                                             {
-                                                Aspose.Email.Mapi.MapiCalendar appointment = (Aspose.Email.Mapi.MapiCalendar)(Object)message.ToMapiMessageItem();
+                                                Aspose.Email.Mapi.MapiCalendar appointment = (Aspose.Email.Mapi.MapiCalendar)message.ToMapiMessageItem();
                                                 ExportState.ExchangeClient.CreateAppointment(appointment, CurrentFolder.Uri);
                                             }
                                             else if (!folders[folderIndex].DisplayName.Contains(StringTable.GetString(1308)))
@@ -322,7 +321,7 @@ namespace PstExport
                                             }
                                             else
                                             {
-                                                Aspose.Email.Mapi.MapiTask task = (Aspose.Email.Mapi.MapiTask)(Object)message.ToMapiMessageItem();
+                                                Aspose.Email.Mapi.MapiTask task = (Aspose.Email.Mapi.MapiTask)message.ToMapiMessageItem();
                                                 string taskId = ExportState.ExchangeClient.CreateTask(CurrentFolder.Uri, task);
                                             }
                                             // The message is disposed only when the upload

@@ -171,7 +171,7 @@ namespace PstExport {
 
 
                     missingValue = Type.Missing;
-                    object name = (object)htmlFile.FullName;
+                    object name = htmlFile.FullName;
                     object readOnly = false;
                     // The HTML written above is what Word converts; the blank document added
                     // before is replaced by this one.
