@@ -19,10 +19,10 @@ namespace PstExport
         {
 
             DateTime dt = DateTime.Now;
-            string c_path_temp = null;
+            string databaseFolder = null;
             ExportState.ProcessedCount = 0;
             // Each run writes into a subfolder of WorkingFolder named from the current time in
-            // format 181, read once. c_path_temp below rebuilds the same name with the trailing
+            // format 181, read once. databaseFolder below rebuilds the same name with the trailing
             // separator 159, so the databases are made in the folder created here.
             if (!Directory.Exists(ExportState.WorkingFolder + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181))))
             {
@@ -33,8 +33,8 @@ namespace PstExport
             }
             string basePath = ExportState.WorkingFolder;
 
-            c_path_temp = basePath + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181)) + StringTable.GetString(159);
-            string outputPath = c_path_temp;
+            databaseFolder = basePath + StringTable.GetString(162) + dt.ToString(StringTable.GetString(181)) + StringTable.GetString(159);
+            string outputPath = databaseFolder;
             // If the output folder already exists, only its files are deleted and subfolders stay.
             // Otherwise it is created. Either way OutputFolder gains the 422 suffix.
             if (Directory.Exists(OutputFolder + StringTable.GetString(407)))
@@ -52,7 +52,7 @@ namespace PstExport
                 Directory.CreateDirectory(OutputFolder + StringTable.GetString(407));
                 OutputFolder += StringTable.GetString(422);
             }
-            string dt_filter = null;
+            string databaseName = null;
             var session = new NotesSession();
             // The session must be initialized before GetDbDirectory or any database call.
             session.Initialize("");
@@ -158,17 +158,17 @@ namespace PstExport
                 {
 
                     dt = DateTime.Now;
-                    dt_filter = StringTable.GetString(835) + dt.ToString(StringTable.GetString(864));
+                    databaseName = StringTable.GetString(835) + dt.ToString(StringTable.GetString(864));
 
 
 
-                    db = db2.CreateFromTemplate("", c_path_temp + dt_filter + StringTable.GetString(903), true, 0);
+                    db = db2.CreateFromTemplate("", databaseFolder + databaseName + StringTable.GetString(903), true, 0);
                     db.Title = StringTable.GetString(912);
                     db.GrantAccess(StringTable.GetString(929), ACLLEVEL.ACLLEVEL_READER);
 
                     // The new database is reopened by its path, and that handle is the one passed
                     // on to ImportFoldersToNotes.
-                    db = dir.OpenDatabase(c_path_temp + dt_filter + StringTable.GetString(903), true);
+                    db = dir.OpenDatabase(databaseFolder + databaseName + StringTable.GetString(903), true);
 
                 }
 
@@ -206,12 +206,12 @@ namespace PstExport
                                 {
 
                                     ImportFoldersToNotes(
-                                        folders, s, c_path_temp, ps, session, db, OutputFolder, db2, dt_filter);
+                                        folders, s, databaseFolder, ps, session, db, OutputFolder, db2, databaseName);
 
                                 }
                                 else if (s.Contains(StringTable.GetString(249)))
                                     ImportFoldersToNotes(
-                                        folders, s, c_path_temp, ps, session, db, OutputFolder, db2, dt_filter);
+                                        folders, s, databaseFolder, ps, session, db, OutputFolder, db2, databaseName);
 
                             }
 
@@ -231,15 +231,15 @@ namespace PstExport
                         {
                             // With UseSourceName, each source file gets its own database named
                             // after the file.
-                            dt_filter = fname;
+                            databaseName = fname;
 
 
 
-                            db = db2.CreateFromTemplate("", c_path_temp + dt_filter + StringTable.GetString(903), true, 0);
+                            db = db2.CreateFromTemplate("", databaseFolder + databaseName + StringTable.GetString(903), true, 0);
                             db.Title = StringTable.GetString(912);
                             db.GrantAccess(StringTable.GetString(929), ACLLEVEL.ACLLEVEL_READER);
 
-                            db = dir.OpenDatabase(c_path_temp + dt_filter + StringTable.GetString(903), true);
+                            db = dir.OpenDatabase(databaseFolder + databaseName + StringTable.GetString(903), true);
 
                         }
                         // The previous store is disposed before the next file opens, so only one
@@ -284,10 +284,10 @@ namespace PstExport
                 }
 
 
-                db = db2.CreateFromTemplate("", c_path_temp + nsf + StringTable.GetString(903), true, 0);
+                db = db2.CreateFromTemplate("", databaseFolder + nsf + StringTable.GetString(903), true, 0);
                 db.Title = StringTable.GetString(912);
                 db.GrantAccess(StringTable.GetString(929), ACLLEVEL.ACLLEVEL_READER);
-                db = dir.OpenDatabase(c_path_temp + nsf + StringTable.GetString(903), true);
+                db = dir.OpenDatabase(databaseFolder + nsf + StringTable.GetString(903), true);
 
 
 
@@ -298,10 +298,10 @@ namespace PstExport
                     {
                         if (!ExportState.SanitizeNames)
                             ImportFoldersToNotes(
-                                fc1, FolderExtr, c_path_temp, mapi1, session, db, OutputFolder, db2, nsf);
+                                fc1, FolderExtr, databaseFolder, mapi1, session, db, OutputFolder, db2, nsf);
                         else if (FolderExtr.Contains(StringTable.GetString(249)))
                             ImportFoldersToNotes(
-                                fc1, FolderExtr, c_path_temp, mapi1, session, db, OutputFolder, db2, nsf);
+                                fc1, FolderExtr, databaseFolder, mapi1, session, db, OutputFolder, db2, nsf);
 
                     }
 
