@@ -9,7 +9,6 @@ using System.IO.Compression;
 
 using Domino;
 
-using System.IO;
 using System.Security.Cryptography;
 
 using Imperial_Export;

@@ -113,7 +113,7 @@ namespace PstExport
                         {
                             sourcePst = PersonalStorage.FromFile(sourceFile);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             // A source that fails to open is skipped, and sourcePst stays null,
                             // so the folder entries that follow are skipped too.
@@ -196,7 +196,6 @@ namespace PstExport
         /// </summary>
         public static void SplitToDirectories()
         {
-            DateTime now;
             string exportFolder = null;
             ExportState.ProcessedCount = 0;
             string outputRoot = ExportState.OutputRoot;
