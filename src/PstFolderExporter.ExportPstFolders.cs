@@ -25,7 +25,7 @@ namespace PstExport
             if (!(Directory.Exists(outputPath + folderPrefix + DateTime.Now.ToString(StringTable.Get(181)))))
             {
                 now = DateTime.Now;
-                var createdDirectory = Directory.CreateDirectory(ExportState.OutputPath + StringTable.Get(162) + now.ToString(StringTable.Get(181)) + StringTable.Get(159) + ExportState.ExportFolderName+ StringTable.Get(159));
+                Directory.CreateDirectory(ExportState.OutputPath + StringTable.Get(162) + now.ToString(StringTable.Get(181)) + StringTable.Get(159) + ExportState.ExportFolderName+ StringTable.Get(159));
             }
             now = DateTime.Now;
             exportFolder = ExportState.OutputPath + StringTable.Get(162) + now.ToString(StringTable.Get(181)) + StringTable.Get(159) + ExportState.ExportFolderName + StringTable.Get(159);
@@ -80,7 +80,7 @@ namespace PstExport
                         string fileName = ExportState.DateFilters[i].Substring(ExportState.DateFilters[i].LastIndexOf(StringTable.Get(159)) + 1);
                         fileName = fileName.Substring(0, fileName.LastIndexOf(StringTable.Get(222)));
                         ExportState.CurrentFileName = fileName + StringTable.Get(225);
-                        var fileDirectory = Directory.CreateDirectory(exportFolder + fileName);
+                        Directory.CreateDirectory(exportFolder + fileName);
                         targetFolder = exportFolder + fileName + StringTable.Get(159);
                         storage?.Dispose();
                         storage = PersonalStorage.FromFile(ExportState.DateFilters[i]);
@@ -102,7 +102,7 @@ namespace PstExport
                 string pstName = pstPath.Substring(pstPath.LastIndexOf(StringTable.Get(159)) + 1);
                 pstName = pstName.Substring(0, pstName.LastIndexOf(StringTable.Get(222)));
                 ExportState.CurrentFileName = pstName + StringTable.Get(225);
-                var pstDirectory = Directory.CreateDirectory(exportFolder+pstName);
+                Directory.CreateDirectory(exportFolder+pstName);
                 exportFolder = exportFolder + pstName + StringTable.Get(159);
                 var selectedStorage = PersonalStorage.FromFile(pstPath);
                 var rootSubFolders = selectedStorage.RootFolder.GetSubFolders();
@@ -272,7 +272,7 @@ namespace PstExport
             ExportState.ExportCompleted = true;
             if (Directory.Exists(rootExportFolder))
             {
-                var process = System.Diagnostics.Process.Start(StringTable.Get(382), rootExportFolder);
+                System.Diagnostics.Process.Start(StringTable.Get(382), rootExportFolder);
             }
         }
 
@@ -302,7 +302,7 @@ namespace PstExport
                 }
                 else if (folderPath.Contains(StringTable.Get(234)))
                 {
-                     var contactFolder = ExportState.ExchangeClient.CreateFolder(
+                    ExportState.ExchangeClient.CreateFolder(
                         parentFolder.Uri, folderNames[level], ExchangeFolderType.Contact);
 
                 }
@@ -310,7 +310,7 @@ namespace PstExport
                 else if (!folderPath.Contains(StringTable.Get(456)))
                 {
 
-                    var createdFolder = ExportState.ExchangeClient.CreateFolder(
+                    ExportState.ExchangeClient.CreateFolder(
                         parentFolder.Uri, folderNames[level]);
 
                 }
